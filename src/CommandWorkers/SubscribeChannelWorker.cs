@@ -1,0 +1,52 @@
+using DotNetty.Framework;
+using Grain.Interfaces;
+using System.Threading.Tasks;
+
+namespace DotNetty.Main.CommandWorkers
+{
+    /// <summary>
+    /// 订阅频道处理
+    /// </summary>
+    public class SubscribeChannelWorker : BaseChannelWorker, IChannelWorker
+    {
+        public int SecondOfTimeOut { get; set; } = 5;
+        public async Task<DoWorkResponse> DoWorking<TMessage>(HandleDoWorkingContext<TMessage> context) where TMessage : AbstractMessage
+        {
+            string topic = context.Message.Parameter;
+            string commondText = TrimAndToLower(context.Message.CommandText);
+            if (GetClusterClientAsync(out var cluster))
+            {
+                var channel = ExtendClientInfo.GetChannel(context.ChannelHandlerContext);
+                if (string.IsNullOrWhiteSpace(channel))
+                {
+                    return GetErrorResponseOfParameterValidationFailed(context, "channel is null");
+                }
+                var chanGrain = cluster.GetGrain<IChannelService>(channel);
+                if (commondText.StartsWith(TrimAndToLower("iTool Subscribe")))
+                {
+                    await chanGrain.Subscribe(topic);
+                    ExtendClientGroup.Subscribe(context.ChannelHandlerContext, topic, cluster);
+                }
+                else
+                {
+                    await chanGrain.UnSubscribe(topic);
+                    ExtendClientGroup.UnSubscribe(context.ChannelHandlerContext, topic);
+                }
+            }
+            else
+            {
+                context.Message.Token = topic;
+                return GetErrorResponseOfOrleansNotActive(context); ;
+            }
+            return GetWorkResponse(context, topic);
+
+        }
+        public bool IsUseWorking<TMessage>(TMessage message) where TMessage : AbstractMessage
+        {
+            var commondText = TrimAndToLower(message.CommandText);
+            return commondText.Equals(TrimAndToLower("iTool Subscribe Channel"))
+                || commondText.Equals(TrimAndToLower("iTool UnSubscribe Channel"));
+        }
+
+    }
+}

@@ -1,0 +1,67 @@
+using DotNetty.Framework;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Serialization;
+using System;
+using System.Collections.Generic;
+using System.Web;
+
+namespace DotNetty.Main.Message
+{
+    public abstract class BaseNotifyMessageParameter
+    {
+        public string Token { get; set; }
+        /// <summary>
+        /// reciveChannel
+        /// </summary>
+        public string ReceiveChannel { get; set; }
+        /// <summary>
+        /// 实际发送消息内容
+        /// </summary>
+        public string Parameter { get; set; }
+        public bool IsGroup { get; set; }
+        public string SendChannel { get; set; }
+        /// <summary>
+        /// 发送发送频道用户信息
+        /// </summary>
+        public string SendChannelParameter { get; set; }
+        public DateTime SendDateTime
+        {
+            get
+            {
+                return DateTime.Now;
+            }
+        }
+        public virtual string GetNotifyMessageOfString<TMessage>(TMessage msg, string channel) where TMessage : AbstractMessage
+        {
+            var t = msg as DotNetty.Main.ModelOfRequest.QueryMessageRequest;
+
+            ReceiveChannel = t.ToChannel;
+            Token = t.Token;
+            Parameter = t.Parameter;
+            SendChannel = channel;
+            SendChannelParameter = string.Empty;
+            IsGroup = t.IsGroup;
+            msg = default(TMessage);
+            t = null;
+            IsoDateTimeConverter timeConverter = new IsoDateTimeConverter
+            {
+                DateTimeFormat = "yyyy-MM-dd HH:mm:ss"
+            };
+            IList<JsonConverter> converters = new List<JsonConverter>
+            {
+                timeConverter
+            };
+            JsonSerializerSettings settings1 = new JsonSerializerSettings
+            {
+                ContractResolver = new CamelCasePropertyNamesContractResolver(),
+                Converters = converters
+            };
+            string json = JsonConvert.SerializeObject(this, settings1);
+            timeConverter = null;
+            converters = null;
+            settings1 = null;
+            return json;
+        }
+    }
+}

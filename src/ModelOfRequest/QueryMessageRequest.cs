@@ -1,0 +1,9 @@
+using DotNetty.Framework;
+
+namespace DotNetty.Main.ModelOfRequest
+{
+    public class QueryMessageRequest : AbstractMessage
+    {
+
+    }
+}
