@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Core.Framework;
 using DotNetty.Main.ModelOfRequest;
 using DotNetty.Framework;
-using DotNetty.Main.Worker;
 using Local.Interface;
 using Core.DataAccess.Model;
 using Microsoft.Extensions.DependencyInjection;

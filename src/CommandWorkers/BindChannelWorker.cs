@@ -1,7 +1,7 @@
 using Core.Framework;
 using DotNetty.Framework;
 using DotNetty.Transport.Channels;
-using Grain.IBaseModule;
+using Grain.Interfaces;
 using Orleans;
 using System;
 using System.Buffers;
@@ -41,9 +41,9 @@ namespace DotNetty.Main.CommandWorkers
                     List<string> subscribes = await grain.GetSubscribes();
                     foreach (var item in subscribes)
                     {
-                        context.ChannelHandlerContext.Subscribe(item);
+                        context.ChannelHandlerContext.Subscribe(item, clusterClient);
                     }
-                    context.ChannelHandlerContext.BindChannel(channel);
+                    context.ChannelHandlerContext.BindChannel(channel, Guid.Empty, clusterClient);
                     await grain.GoOnline(config.Title);
                     resultData = subscribes;
                 }

@@ -50,7 +50,7 @@ namespace DotNetty.Main.CommandWorkers
                 }
                 else if (Remove(context.Message))
                 {
-                    result = memberGrain.Remove(user.User); ;
+                    result = await memberGrain.Remove(user.User); ;
                 }
             }
             else

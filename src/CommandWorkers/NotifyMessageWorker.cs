@@ -24,7 +24,7 @@ namespace DotNetty.Main.CommandWorkers
                 else if (GetMessage(context.Message))
                 {
 
-                    DotNetty.Main.CommandOfParameter.NotifyMessageParameter message = context.Message.GetParameterModel<DotNetty.Main.CommandOfParameter.NotifyMessageParameter>();
+                    NotifyMessageParameter message = context.Message.GetParameterModel<NotifyMessageParameter>();
                     if (message.IsGroup)
                     {
                         if (message.MinHistoryDateTime != null)

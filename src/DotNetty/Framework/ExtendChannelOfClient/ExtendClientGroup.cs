@@ -1,0 +1,69 @@
+using DotNetty.Transport.Channels;
+using DotNetty.Transport.Channels.Groups;
+using Orleans;
+using Orleans.Streams;
+using System;
+using System.Collections.Concurrent;
+
+namespace DotNetty.Framework
+{
+    /// <summary>
+    /// The sockets of this gateway that subscribed a topic; the gateway takes the topic's stream once and hands
+    /// what arrives to the group.
+    /// </summary>
+    public static class ExtendClientGroup
+    {
+        private static readonly ConcurrentDictionary<string, ExtendChannelOfClient.TopicGroup> topics = new ConcurrentDictionary<string, ExtendChannelOfClient.TopicGroup>();
+
+        /// <summary>
+        /// Set by the service: sends a pushed message to a group (IWebSocketEventTriggered.OnSendMessage).
+        /// </summary>
+        public static Action<IChannelGroup, string> OnSendMessage { get; set; }
+
+        public static void Subscribe(this IChannelHandlerContext context, string topic, IClusterClient cluster)
+        {
+            lock (topics)
+            {
+                var group = topics.GetOrAdd(topic, _ => new ExtendChannelOfClient.TopicGroup(new DefaultChannelGroup(topic, context.Executor)));
+                group.Channels.Add(context.Channel);
+                if (group.Handle == null)
+                    group.Handle = ExtendClientInfo.GetStream(cluster, topic)
+                        .SubscribeAsync((message, _) =>
+                        {
+                            OnSendMessage?.Invoke(group.Channels, message);
+                            return System.Threading.Tasks.Task.CompletedTask;
+                        })
+                        .GetAwaiter().GetResult();
+            }
+        }
+
+        public static void UnSubscribe(this IChannelHandlerContext context, string topic)
+        {
+            lock (topics)
+            {
+                if (!topics.TryGetValue(topic, out var group))
+                    return;
+                group.Channels.Remove(context.Channel);
+                if (group.Channels.Count == 0)
+                {
+                    topics.TryRemove(topic, out _);
+                    group.Handle?.UnsubscribeAsync().GetAwaiter().GetResult();
+                }
+            }
+        }
+    }
+}
+
+namespace DotNetty.Framework.ExtendChannelOfClient
+{
+    /// <summary>
+    /// A topic's sockets on this gateway and the gateway's subscription to the topic's stream.
+    /// </summary>
+    public class TopicGroup
+    {
+        public TopicGroup(IChannelGroup channels) => Channels = channels;
+
+        public IChannelGroup Channels { get; }
+        public StreamSubscriptionHandle<string> Handle { get; set; }
+    }
+}

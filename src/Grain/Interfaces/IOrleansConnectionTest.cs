@@ -1,0 +1,10 @@
+using Orleans;
+using System.Threading.Tasks;
+
+namespace Grain.Interfaces
+{
+    public interface IOrleansConnectionTest : IGrainWithIntegerKey
+    {
+        Task Ping();
+    }
+}

@@ -1,0 +1,8 @@
+using Local.Interface;
+
+namespace Local.Implement
+{
+    public class GetReminders : IGetReminders
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Local.Interface
+{
+    public interface IGetReminders
+    {
+    }
+}
