@@ -1,70 +1,43 @@
-// Stand-in for the CRUD extensions on IDbConnection that the program calls in namespace Dapper (GetList, Insert, Update,
-// Delete); their package is not served. They hand on to Dapper's Query and Execute, in SQL Server's form: the table is
-// [class name], the key is the property id.
-using System;
+// Stand-in for the CRUD extensions package on IDbConnection (GetList, Insert, Update, Delete), which is not served.
+// They hand on to Dapper's Query and Execute: the table is [class name], the key is the property id.
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using System.Reflection;
 
 namespace Dapper
 {
     public static class CrudExtensions
     {
-        private const string Key = "id";
-
-        /// <summary>
-        /// select * from [T] followed by the conditions as they are (for example "where [host] = @host"), with param's
-        /// properties as the parameters.
-        /// </summary>
-        public static IEnumerable<T> GetList<T>(this IDbConnection connection, string conditions = null, object param = null, IDbTransaction transaction = null, int? commandTimeout = null)
+        // select * from [T] followed by the conditions as they are, such as "where [host] = @host".
+        public static IEnumerable<T> GetList<T>(this IDbConnection connection, string conditions, object param)
         {
-            return connection.Query<T>($"select * from {Table<T>()} {conditions}", param, transaction, commandTimeout: commandTimeout);
+            return connection.Query<T>($"select * from [{typeof(T).Name}] {conditions}", param);
         }
 
-        /// <summary>
-        /// Inserts every property but id and returns the id the database gave the new row.
-        /// </summary>
-        public static int? Insert<T>(this IDbConnection connection, T entity, IDbTransaction transaction = null, int? commandTimeout = null)
+        // Inserts every property but id; returns the id the database gave the new row.
+        public static int? Insert<T>(this IDbConnection connection, T entity)
         {
-            var names = Columns<T>().Select(p => p.Name).ToList();
-            string sql = $"insert into {Table<T>()} ({string.Join(", ", names.Select(n => $"[{n}]"))}) values ({string.Join(", ", names.Select(n => "@" + n))}); select cast(SCOPE_IDENTITY() as int)";
-            return connection.ExecuteScalar<int?>(sql, entity, transaction, commandTimeout);
+            List<string> columns = Columns<T>();
+            string names = string.Join(", ", columns.Select(c => $"[{c}]"));
+            string values = string.Join(", ", columns.Select(c => "@" + c));
+            return connection.ExecuteScalar<int?>($"insert into [{typeof(T).Name}] ({names}) values ({values}); select cast(SCOPE_IDENTITY() as int)", entity);
         }
 
-        /// <summary>
-        /// Sets every property but id on the row whose id is the entity's; returns the rows changed.
-        /// </summary>
-        public static int Update<T>(this IDbConnection connection, T entity, IDbTransaction transaction = null, int? commandTimeout = null)
+        public static int Update<T>(this IDbConnection connection, T entity)
         {
-            string sets = string.Join(", ", Columns<T>().Select(p => $"[{p.Name}] = @{p.Name}"));
-            return connection.Execute($"update {Table<T>()} set {sets} where [{Key}] = @{KeyProperty<T>().Name}", entity, transaction, commandTimeout);
+            string sets = string.Join(", ", Columns<T>().Select(c => $"[{c}] = @{c}"));
+            return connection.Execute($"update [{typeof(T).Name}] set {sets} where [id] = @id", entity);
         }
 
-        /// <summary>
-        /// Deletes the row whose id is the entity's; returns the rows deleted.
-        /// </summary>
-        public static int Delete<T>(this IDbConnection connection, T entity, IDbTransaction transaction = null, int? commandTimeout = null)
+        public static int Delete<T>(this IDbConnection connection, T entity)
         {
-            return connection.Execute($"delete from {Table<T>()} where [{Key}] = @{KeyProperty<T>().Name}", entity, transaction, commandTimeout);
+            return connection.Execute($"delete from [{typeof(T).Name}] where [id] = @id", entity);
         }
 
-        private static string Table<T>() => $"[{typeof(T).Name}]";
-
-        private static IEnumerable<PropertyInfo> Properties<T>()
+        // T's properties but id.
+        private static List<string> Columns<T>()
         {
-            return typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanRead && p.GetIndexParameters().Length == 0);
-        }
-
-        private static IEnumerable<PropertyInfo> Columns<T>()
-        {
-            return Properties<T>().Where(p => !string.Equals(p.Name, Key, StringComparison.OrdinalIgnoreCase));
-        }
-
-        private static PropertyInfo KeyProperty<T>()
-        {
-            return Properties<T>().FirstOrDefault(p => string.Equals(p.Name, Key, StringComparison.OrdinalIgnoreCase))
-                ?? throw new InvalidOperationException($"{typeof(T).Name} has no property {Key}.");
+            return typeof(T).GetProperties().Select(p => p.Name).Where(name => name != "id").ToList();
         }
     }
 }

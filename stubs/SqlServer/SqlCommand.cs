@@ -1,130 +1,68 @@
-// Stand-in for SQL Server's SqlCommand, SqlParameter and SqlParameterCollection (System.Data.SqlClient): the text is
-// rewritten from the few T-SQL forms SQLite lacks (TSqlRewriter) and run by Microsoft.Data.Sqlite on the connection's
-// SQLite database. CREATE DATABASE [name] creates the database's file instead.
+// Stand-in for SQL Server's SqlCommand and SqlParameter (System.Data.SqlClient): SQL Server cannot run here, so the text
+// runs on the connection's SQLite database through Microsoft.Data.Sqlite (which reads [name] as SQL Server does), with
+// the few T-SQL forms SQLite lacks rewritten. CREATE DATABASE [name] creates the database's file instead.
 using Microsoft.Data.Sqlite;
-using System.Collections;
-using System.Collections.Generic;
 using System.Data.Common;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
 namespace System.Data.SqlClient
 {
-    public sealed class SqlCommand : DbCommand
+    public class SqlCommand : SqliteCommand
     {
-        private readonly SqlParameterCollection parameters = new SqlParameterCollection();
-        private string commandText = string.Empty;
-        private SqliteCommand running;
+        private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
+        private static readonly Regex CreateDatabase = new Regex(@"^\s*CREATE\s+DATABASE\s+\[?([^\[\]\s;]+)\]?\s*;?\s*$", Options);
+        private static readonly Regex Identity = new Regex(@"\bINT\s+IDENTITY\s*\(\s*1\s*,\s*1\s*\)([^,]*?)\s*PRIMARY\s+KEY\b", Options);
+        private static readonly Regex ScopeIdentity = new Regex(@"\bSCOPE_IDENTITY\s*\(\s*\)", Options);
+        private static readonly Regex OffsetFetch = new Regex(@"\bOFFSET\s+(\S+)\s+ROWS\s+FETCH\s+NEXT\s+(\S+)\s+ROWS\s+ONLY\b", Options);
+        private static readonly Regex Catalog = new Regex(@"\b(sysobjects|syscolumns|systypes|syscomments|sys\s*\.\s*(objects|schemas)|COLUMNPROPERTY)\b", Options);
 
-        public SqlCommand()
+        private string text = string.Empty;
+
+        public SqlCommand(string cmdText, SqlConnection connection) : base(cmdText, connection)
         {
         }
 
-        public SqlCommand(string cmdText) : this(cmdText, null)
-        {
-        }
-
-        public SqlCommand(string cmdText, SqlConnection connection) : this(cmdText, connection, null)
-        {
-        }
-
-        public SqlCommand(string cmdText, SqlConnection connection, SqlTransaction transaction)
-        {
-            CommandText = cmdText;
-            Connection = connection;
-            Transaction = transaction;
-        }
-
+        // The T-SQL as given; SQLite runs it rewritten.
         public override string CommandText
         {
-            get => commandText;
-            set => commandText = value ?? string.Empty;
-        }
-
-        public override int CommandTimeout { get; set; } = 30;
-
-        public override CommandType CommandType { get; set; } = CommandType.Text;
-
-        public override bool DesignTimeVisible { get; set; }
-
-        public override UpdateRowSource UpdatedRowSource { get; set; }
-
-        public new SqlConnection Connection { get; set; }
-
-        public new SqlParameterCollection Parameters => parameters;
-
-        public new SqlTransaction Transaction { get; set; }
-
-        protected override DbConnection DbConnection
-        {
-            get => Connection;
-            set => Connection = (SqlConnection)value;
-        }
-
-        protected override DbParameterCollection DbParameterCollection => parameters;
-
-        protected override DbTransaction DbTransaction
-        {
-            get => Transaction;
-            set => Transaction = (SqlTransaction)value;
-        }
-
-        public override void Cancel()
-        {
-            running?.Cancel();
-        }
-
-        public override void Prepare()
-        {
-        }
-
-        public new SqlParameter CreateParameter() => new SqlParameter();
-
-        protected override DbParameter CreateDbParameter() => CreateParameter();
-
-        public new SqlDataReader ExecuteReader() => ExecuteReader(CommandBehavior.Default);
-
-        public new SqlDataReader ExecuteReader(CommandBehavior behavior)
-        {
-            SqliteCommand command = null;
-            try
+            get => text;
+            set
             {
-                command = CreateInnerCommand();
-                running = command;
-                var reader = command.ExecuteReader(behavior & ~CommandBehavior.CloseConnection);
-                return new SqlDataReader(reader, command, (behavior & CommandBehavior.CloseConnection) != 0 ? Connection : null);
-            }
-            catch (SqliteException e)
-            {
-                command?.Dispose();
-                throw new SqlException(e);
-            }
-            finally
-            {
-                running = null;
+                text = value ?? string.Empty;
+                string sql = CreateDatabase.IsMatch(text) ? string.Empty : text;
+                sql = Identity.Replace(sql, "INTEGER PRIMARY KEY AUTOINCREMENT$1");
+                sql = ScopeIdentity.Replace(sql, "last_insert_rowid()");
+                base.CommandText = OffsetFetch.Replace(sql, "LIMIT $2 OFFSET $1");
             }
         }
 
-        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => ExecuteReader(behavior);
+        // Every Execute* comes here.
+        public override SqliteDataReader ExecuteReader(CommandBehavior behavior)
+        {
+            if (Connection is SqlConnection connection && connection.State == ConnectionState.Open)
+            {
+                Match create = CreateDatabase.Match(text);
+                if (create.Success)
+                {
+                    connection.CreateDatabase(create.Groups[1].Value);
+                }
+                else if (Catalog.IsMatch(text))
+                {
+                    connection.RefreshCatalog();
+                }
+            }
+            return base.ExecuteReader(behavior);
+        }
 
-        /// <summary>
-        /// Orleans takes System.Data.SqlClient for a truly asynchronous provider and awaits it on its own threads,
-        /// so SQLite's blocking work (a busy wait on a locked file included) goes to the thread pool.
-        /// </summary>
+        public new SqlDataReader ExecuteReader() => new SqlDataReader(ExecuteReader(CommandBehavior.Default));
+
+        // Orleans takes this provider for a truly asynchronous one and awaits it on its own threads, so SQLite's
+        // blocking work (waiting on a file another process has locked included) goes to the thread pool.
         protected override Task<DbDataReader> ExecuteDbDataReaderAsync(CommandBehavior behavior, CancellationToken cancellationToken)
         {
             return Task.Run<DbDataReader>(() => ExecuteReader(behavior), cancellationToken);
-        }
-
-        public override int ExecuteNonQuery()
-        {
-            using (var reader = ExecuteReader())
-            {
-                while (reader.NextResult())
-                {
-                }
-                return reader.RecordsAffected;
-            }
         }
 
         public override Task<int> ExecuteNonQueryAsync(CancellationToken cancellationToken)
@@ -132,197 +70,17 @@ namespace System.Data.SqlClient
             return Task.Run(ExecuteNonQuery, cancellationToken);
         }
 
-        public override object ExecuteScalar()
-        {
-            using (var reader = ExecuteReader())
-            {
-                return reader.Read() ? reader.GetValue(0) : null;
-            }
-        }
-
         public override Task<object> ExecuteScalarAsync(CancellationToken cancellationToken)
         {
             return Task.Run(ExecuteScalar, cancellationToken);
         }
-
-        private SqliteCommand CreateInnerCommand()
-        {
-            if (Connection == null || Connection.State != ConnectionState.Open)
-            {
-                throw new InvalidOperationException("ExecuteReader requires an open and available Connection.");
-            }
-            if (CommandType != CommandType.Text)
-            {
-                throw new NotSupportedException("The SQL Server stand-in runs only CommandType.Text.");
-            }
-            string sql;
-            if (TSqlRewriter.IsCreateDatabase(commandText, out string databaseName))
-            {
-                Connection.CreateDatabase(databaseName);
-                sql = "/* CREATE DATABASE: file created */";
-            }
-            else
-            {
-                sql = TSqlRewriter.Rewrite(commandText);
-                Connection.Catalog.RefreshIfUsed(sql, Connection.InnerTransaction);
-            }
-            var command = Connection.Inner.CreateCommand();
-            command.CommandText = sql;
-            command.CommandTimeout = CommandTimeout;
-            command.Transaction = Connection.InnerTransaction;
-            foreach (SqlParameter parameter in parameters)
-            {
-                command.Parameters.Add(parameter.ToSqlite());
-            }
-            return command;
-        }
     }
 
-    public sealed class SqlParameter : DbParameter
+    // SQL Server's parameter; a name given without '@' is found as well.
+    public class SqlParameter : SqliteParameter
     {
-        private string parameterName = string.Empty;
-        private string sourceColumn = string.Empty;
-
-        public SqlParameter()
+        public SqlParameter(string parameterName, object value) : base(parameterName, value)
         {
-        }
-
-        public SqlParameter(string parameterName, object value)
-        {
-            ParameterName = parameterName;
-            Value = value;
-        }
-
-        public override DbType DbType { get; set; } = DbType.String;
-
-        public override ParameterDirection Direction { get; set; } = ParameterDirection.Input;
-
-        public override bool IsNullable { get; set; }
-
-        public override string ParameterName
-        {
-            get => parameterName;
-            set => parameterName = value ?? string.Empty;
-        }
-
-        public override int Size { get; set; }
-
-        public override string SourceColumn
-        {
-            get => sourceColumn;
-            set => sourceColumn = value ?? string.Empty;
-        }
-
-        public override bool SourceColumnNullMapping { get; set; }
-
-        public override object Value { get; set; }
-
-        public override void ResetDbType()
-        {
-            DbType = DbType.String;
-        }
-
-        internal static string Key(string name) => (name ?? string.Empty).TrimStart('@');
-
-        /// <summary>
-        /// The same value under the name @name; a Guid goes as text, as SQL Server shows a uniqueidentifier.
-        /// </summary>
-        internal SqliteParameter ToSqlite()
-        {
-            object value = Value ?? DBNull.Value;
-            var parameter = new SqliteParameter("@" + Key(parameterName), value);
-            if (value is Guid)
-            {
-                parameter.SqliteType = SqliteType.Text;
-            }
-            return parameter;
-        }
-    }
-
-    public sealed class SqlParameterCollection : DbParameterCollection
-    {
-        private readonly List<SqlParameter> items = new List<SqlParameter>();
-
-        public override int Count => items.Count;
-
-        public override object SyncRoot => ((ICollection)items).SyncRoot;
-
-        public new SqlParameter this[int index]
-        {
-            get => items[index];
-            set => items[index] = value;
-        }
-
-        public new SqlParameter this[string parameterName]
-        {
-            get => (SqlParameter)GetParameter(parameterName);
-            set => SetParameter(parameterName, value);
-        }
-
-        public SqlParameter Add(SqlParameter value)
-        {
-            items.Add(value);
-            return value;
-        }
-
-        public SqlParameter AddWithValue(string parameterName, object value) => Add(new SqlParameter(parameterName, value));
-
-        public override int Add(object value)
-        {
-            items.Add((SqlParameter)value);
-            return items.Count - 1;
-        }
-
-        public override void AddRange(Array values)
-        {
-            foreach (object value in values)
-            {
-                Add(value);
-            }
-        }
-
-        public override void Clear() => items.Clear();
-
-        public override bool Contains(object value) => items.Contains(value as SqlParameter);
-
-        public override bool Contains(string value) => IndexOf(value) >= 0;
-
-        public override void CopyTo(Array array, int index) => ((ICollection)items).CopyTo(array, index);
-
-        public override IEnumerator GetEnumerator() => items.GetEnumerator();
-
-        public override int IndexOf(object value) => items.IndexOf(value as SqlParameter);
-
-        public override int IndexOf(string parameterName)
-        {
-            string key = SqlParameter.Key(parameterName);
-            return items.FindIndex(p => string.Equals(SqlParameter.Key(p.ParameterName), key, StringComparison.OrdinalIgnoreCase));
-        }
-
-        public override void Insert(int index, object value) => items.Insert(index, (SqlParameter)value);
-
-        public override void Remove(object value) => items.Remove(value as SqlParameter);
-
-        public override void RemoveAt(int index) => items.RemoveAt(index);
-
-        public override void RemoveAt(string parameterName) => RemoveAt(IndexOfOrThrow(parameterName));
-
-        protected override DbParameter GetParameter(int index) => items[index];
-
-        protected override DbParameter GetParameter(string parameterName) => items[IndexOfOrThrow(parameterName)];
-
-        protected override void SetParameter(int index, DbParameter value) => items[index] = (SqlParameter)value;
-
-        protected override void SetParameter(string parameterName, DbParameter value) => items[IndexOfOrThrow(parameterName)] = (SqlParameter)value;
-
-        private int IndexOfOrThrow(string parameterName)
-        {
-            int index = IndexOf(parameterName);
-            if (index < 0)
-            {
-                throw new IndexOutOfRangeException($"An SqlParameter with ParameterName '{parameterName}' is not contained by this SqlParameterCollection.");
-            }
-            return index;
         }
     }
 }

@@ -1,61 +1,74 @@
 // Stand-in for SQL Server's SqlConnection (System.Data.SqlClient): SQL Server cannot run here. A connection string of
-// SQL Server's form names a database that is the SQLite file <data folder>/<Data Source>/<database>.db, opened through
-// Microsoft.Data.Sqlite; the data folder is SQLSERVER_DATA, or SqlServerData under the working directory.
-// Database "master" opens in memory; CREATE DATABASE [name] on it creates the empty file.
+// SQL Server's form (Data Source or Server, database or Initial Catalog; other keys are ignored) names the SQLite file
+// <data folder>/<Data Source>/<database>.db, opened through Microsoft.Data.Sqlite; the data folder is SQLSERVER_DATA,
+// or SqlServerData under the working directory. Database "master" opens in memory.
 using Microsoft.Data.Sqlite;
+using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
 
 namespace System.Data.SqlClient
 {
-    public sealed class SqlConnection : DbConnection
+    public class SqlConnection : SqliteConnection
     {
-        public const string DataFolderVariable = "SQLSERVER_DATA";
+        // SQL Server's catalog as temp tables (and sys.objects, sys.schemas in an attached in-memory database "sys"),
+        // made anew from SQLite's table info; a column is an identity where it is the table's INTEGER PRIMARY KEY.
+        private const string CatalogSql = @"
+            DROP TABLE IF EXISTS temp.sysobjects;
+            DROP TABLE IF EXISTS temp.syscolumns;
+            DROP TABLE IF EXISTS temp.systypes;
+            DROP TABLE IF EXISTS temp.syscomments;
+            DROP TABLE IF EXISTS sys.objects;
+            DROP TABLE IF EXISTS sys.schemas;
+            CREATE TEMP TABLE sysobjects AS
+                SELECT rowid AS id, name, 'U' AS xtype FROM main.sqlite_master
+                WHERE type = 'table' AND name NOT LIKE 'sqlite_%';
+            CREATE TEMP TABLE syscolumns AS
+                SELECT o.id, c.name, c.cid + 1 AS colorder, 0 AS xtype,
+                    CASE WHEN c.dflt_value IS NULL THEN 0 ELSE o.id * 1000 + c.cid + 1 END AS cdefault, c.dflt_value,
+                    lower(trim(substr(c.type, 1, instr(c.type || '(', '(') - 1))) AS typename,
+                    c.pk = 1 AND lower(c.type) = 'integer'
+                        AND (SELECT count(*) FROM pragma_table_info(o.name, 'main') WHERE pk > 0) = 1 AS isIdentity
+                FROM temp.sysobjects o, pragma_table_info(o.name, 'main') c;
+            CREATE TEMP TABLE systypes AS
+                SELECT row_number() OVER (ORDER BY typename) AS xusertype, typename AS name
+                FROM (SELECT DISTINCT typename FROM temp.syscolumns);
+            UPDATE temp.syscolumns SET xtype = (SELECT xusertype FROM temp.systypes WHERE systypes.name = syscolumns.typename);
+            CREATE TEMP TABLE syscomments AS
+                SELECT cdefault AS id, '(' || dflt_value || ')' AS text FROM temp.syscolumns WHERE cdefault > 0;
+            CREATE TABLE sys.objects AS SELECT id AS object_id, 1 AS schema_id, name FROM temp.sysobjects;
+            CREATE TABLE sys.schemas AS SELECT 1 AS schema_id, 'dbo' AS name;";
 
+        // "id:column" of each identity column, for COLUMNPROPERTY(id, column, 'IsIdentity').
+        private readonly HashSet<string> identities = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private string connectionString = string.Empty;
         private string dataSource = string.Empty;
         private string database = "master";
-        private SqliteConnection inner;
-        private SqlTransaction transaction;
+        private string file;
+        private bool sysAttached;
 
         public SqlConnection()
         {
+            CreateFunction<long?, string, string, int?>("COLUMNPROPERTY", ColumnProperty);
         }
 
-        public SqlConnection(string connectionString)
+        public SqlConnection(string connectionString) : this()
         {
             ConnectionString = connectionString;
         }
 
-        /// <summary>
-        /// The folder that holds one folder per server (Data Source), each with one file per database.
-        /// </summary>
-        public static string DataFolder
-        {
-            get
-            {
-                string folder = Environment.GetEnvironmentVariable(DataFolderVariable);
-                return Path.GetFullPath(string.IsNullOrWhiteSpace(folder) ? "SqlServerData" : folder);
-            }
-        }
-
-        /// <summary>
-        /// Data Source, database (or Initial Catalog) are read; uid, pwd, MultipleActiveResultSets and the rest are kept
-        /// in the string but mean nothing to SQLite.
-        /// </summary>
         public override string ConnectionString
         {
             get => connectionString;
             set
             {
-                if (inner != null)
-                {
-                    throw new InvalidOperationException("The ConnectionString property cannot be changed while the connection is open.");
-                }
-                connectionString = value ?? string.Empty;
-                var builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
-                dataSource = Read(builder, "Data Source", "Server", "Address", "Addr", "Network Address") ?? string.Empty;
+                var builder = new DbConnectionStringBuilder { ConnectionString = value ?? string.Empty };
+                dataSource = Read(builder, "Data Source", "Server") ?? string.Empty;
                 database = Read(builder, "Database", "Initial Catalog") ?? "master";
+                bool master = string.Equals(database, "master", StringComparison.OrdinalIgnoreCase);
+                file = master ? null : DatabaseFile(database);
+                base.ConnectionString = new SqliteConnectionStringBuilder { DataSource = file ?? ":memory:", Pooling = false }.ToString();
+                connectionString = value ?? string.Empty;
             }
         }
 
@@ -63,236 +76,90 @@ namespace System.Data.SqlClient
 
         public override string DataSource => dataSource;
 
-        public override string ServerVersion => inner?.ServerVersion ?? string.Empty;
-
-        public override ConnectionState State => inner == null ? ConnectionState.Closed : ConnectionState.Open;
-
-        protected override DbProviderFactory DbProviderFactory => SqlClientFactory.Instance;
-
-        internal bool IsMaster => string.Equals(database, "master", StringComparison.OrdinalIgnoreCase);
-
-        internal SqliteConnection Inner => inner;
-
-        internal SqliteTransaction InnerTransaction => transaction?.Inner;
-
-        internal SqlCatalog Catalog { get; private set; }
-
-        internal string ServerFolder => Path.Combine(DataFolder, SafeName(dataSource));
-
         public override void Open()
         {
-            if (inner != null)
+            if (file != null && !File.Exists(file))
             {
-                throw new InvalidOperationException("The connection was not closed. The connection's current state is open.");
+                throw new SqlException($"Cannot open database \"{database}\": there is no file {file}.");
             }
-            string sqliteConnectionString = "Data Source=:memory:";
-            if (!IsMaster)
-            {
-                string file = DatabaseFile(database);
-                if (!File.Exists(file))
-                {
-                    throw new SqlException($"Cannot open database \"{database}\" requested by the login. The login failed. (no file {file})", 4060);
-                }
-                sqliteConnectionString = new SqliteConnectionStringBuilder
-                {
-                    DataSource = file,
-                    Mode = SqliteOpenMode.ReadWrite,
-                    Pooling = false
-                }.ToString();
-            }
-            var connection = new SqliteConnection(sqliteConnectionString);
-            try
-            {
-                connection.Open();
-                Catalog = new SqlCatalog(connection, IsMaster, ServerFolder);
-            }
-            catch (SqliteException e)
-            {
-                connection.Dispose();
-                throw new SqlException(e);
-            }
-            inner = connection;
-            OnStateChange(new StateChangeEventArgs(ConnectionState.Closed, ConnectionState.Open));
+            base.Open();
         }
 
         public override void Close()
         {
-            if (inner == null)
-            {
-                return;
-            }
-            transaction = null;
-            inner.Dispose();
-            inner = null;
-            Catalog = null;
-            OnStateChange(new StateChangeEventArgs(ConnectionState.Open, ConnectionState.Closed));
+            sysAttached = false;
+            base.Close();
         }
 
-        public override void ChangeDatabase(string databaseName)
-        {
-            bool wasOpen = inner != null;
-            Close();
-            database = databaseName;
-            if (wasOpen)
-            {
-                Open();
-            }
-        }
-
+        // Dapper and Orleans create commands through DbConnection; SQLite's own inner commands stay SqliteCommands.
         public new SqlCommand CreateCommand() => new SqlCommand(null, this);
 
         protected override DbCommand CreateDbCommand() => CreateCommand();
 
-        public new SqlTransaction BeginTransaction() => BeginTransaction(IsolationLevel.Unspecified);
-
-        public new SqlTransaction BeginTransaction(IsolationLevel isolationLevel)
-        {
-            if (inner == null)
-            {
-                throw new InvalidOperationException("BeginTransaction requires an open and available Connection.");
-            }
-            if (transaction != null)
-            {
-                throw new InvalidOperationException("SqlConnection does not support parallel transactions.");
-            }
-            var level = isolationLevel == IsolationLevel.ReadUncommitted ? IsolationLevel.ReadUncommitted : IsolationLevel.Serializable;
-            transaction = new SqlTransaction(this, inner.BeginTransaction(level), isolationLevel);
-            return transaction;
-        }
-
-        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => BeginTransaction(isolationLevel);
-
-        internal void EndTransaction(SqlTransaction ended)
-        {
-            if (transaction == ended)
-            {
-                transaction = null;
-            }
-        }
-
-        /// <summary>
-        /// CREATE DATABASE [name]: the empty file of the database, on the server this connection points at.
-        /// </summary>
+        // CREATE DATABASE [name]: the empty file, in WAL mode so that several processes can share it.
         internal void CreateDatabase(string name)
         {
-            string file = DatabaseFile(name);
-            if (File.Exists(file) || string.Equals(name, "master", StringComparison.OrdinalIgnoreCase))
-            {
-                throw new SqlException($"Database '{name}' already exists. Choose a different database name.", 1801);
-            }
-            Directory.CreateDirectory(ServerFolder);
-            var builder = new SqliteConnectionStringBuilder { DataSource = file, Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false };
-            using (var connection = new SqliteConnection(builder.ToString()))
+            string created = DatabaseFile(name);
+            Directory.CreateDirectory(Path.GetDirectoryName(created));
+            using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = created, Pooling = false }.ToString()))
             {
                 connection.Open();
-                using (var command = connection.CreateCommand())
+                Execute(connection, "PRAGMA journal_mode = WAL;");
+            }
+        }
+
+        internal void RefreshCatalog()
+        {
+            if (!sysAttached)
+            {
+                Execute(this, "ATTACH DATABASE ':memory:' AS sys;");
+                sysAttached = true;
+            }
+            Execute(this, CatalogSql);
+            identities.Clear();
+            using (var reader = new SqliteCommand("SELECT id || ':' || name FROM temp.syscolumns WHERE isIdentity;", this).ExecuteReader())
+            {
+                while (reader.Read())
                 {
-                    // WAL lets the program, the silo and the client read while one of them writes.
-                    command.CommandText = "PRAGMA journal_mode=WAL;";
-                    command.ExecuteNonQuery();
+                    identities.Add(reader.GetString(0));
                 }
             }
         }
 
-        private string DatabaseFile(string name) => Path.Combine(ServerFolder, SafeName(name) + ".db");
-
-        private static string SafeName(string name)
+        private int? ColumnProperty(long? id, string column, string property)
         {
-            foreach (char c in Path.GetInvalidFileNameChars())
+            if (!string.Equals(property, "IsIdentity", StringComparison.OrdinalIgnoreCase))
             {
-                name = name.Replace(c, '_');
+                return null;
             }
-            return name;
+            return identities.Contains(id + ":" + column) ? 1 : 0;
         }
 
-        private static string Read(DbConnectionStringBuilder builder, params string[] keys)
+        private string DatabaseFile(string name)
         {
-            foreach (string key in keys)
-            {
-                if (builder.TryGetValue(key, out object value) && !string.IsNullOrWhiteSpace(value?.ToString()))
-                {
-                    return value.ToString().Trim();
-                }
-            }
-            return null;
+            string folder = Environment.GetEnvironmentVariable("SQLSERVER_DATA");
+            return Path.GetFullPath(Path.Combine(string.IsNullOrEmpty(folder) ? "SqlServerData" : folder, dataSource, name + ".db"));
         }
 
-        protected override void Dispose(bool disposing)
+        private static string Read(DbConnectionStringBuilder builder, string key, string otherKey)
         {
-            if (disposing)
+            return builder.TryGetValue(key, out object value) || builder.TryGetValue(otherKey, out value) ? value.ToString() : null;
+        }
+
+        private static void Execute(SqliteConnection connection, string sql)
+        {
+            using (var command = new SqliteCommand(sql, connection))
             {
-                Close();
+                command.ExecuteNonQuery();
             }
-            base.Dispose(disposing);
         }
     }
 
-    public sealed class SqlTransaction : DbTransaction
+    // SQL Server's error, here for a database whose file is missing; SQLite's own errors come as SqliteException.
+    public class SqlException : DbException
     {
-        private readonly SqlConnection connection;
-        private readonly IsolationLevel isolationLevel;
-
-        internal SqlTransaction(SqlConnection connection, SqliteTransaction inner, IsolationLevel isolationLevel)
+        internal SqlException(string message) : base(message)
         {
-            this.connection = connection;
-            this.isolationLevel = isolationLevel;
-            Inner = inner;
         }
-
-        internal SqliteTransaction Inner { get; private set; }
-
-        public new SqlConnection Connection => Inner == null ? null : connection;
-
-        protected override DbConnection DbConnection => Connection;
-
-        public override IsolationLevel IsolationLevel => isolationLevel;
-
-        public override void Commit()
-        {
-            Inner.Commit();
-            End();
-        }
-
-        public override void Rollback()
-        {
-            Inner.Rollback();
-            End();
-        }
-
-        private void End()
-        {
-            Inner.Dispose();
-            Inner = null;
-            connection.EndTransaction(this);
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && Inner != null)
-            {
-                End();
-            }
-            base.Dispose(disposing);
-        }
-    }
-
-    /// <summary>
-    /// The error of SQL Server; here it carries SQLite's error, or the stand-in's own for a missing database.
-    /// </summary>
-    public sealed class SqlException : DbException
-    {
-        internal SqlException(string message, int number) : base(message)
-        {
-            Number = number;
-        }
-
-        internal SqlException(SqliteException inner) : base(inner.Message, inner)
-        {
-            Number = inner.SqliteErrorCode;
-        }
-
-        public int Number { get; }
-
-        public override int ErrorCode => Number;
     }
 }
