@@ -14,6 +14,7 @@ using Dapper;
 using DotNetty.OrleansClient;
 using DotNetty.Framework.ExtendChannelOfClient;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace DotNetty.Main
 {
@@ -185,6 +186,11 @@ namespace DotNetty.Main
                     Task.Run(() => StopSilo(dotNetty));
                     siloStopped.WaitOne();
                 };
+                // On Linux a kill (SIGTERM) ends the process without ProcessExit unless it is registered.
+                using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, e => {
+                    Task.Run(() => StopSilo(dotNetty));
+                    siloStopped.WaitOne();
+                });
                 // 一直休眠堵塞窗口主线程
                 // Sleep Block Window Main Thread
                 siloStopped.WaitOne();

@@ -4,6 +4,7 @@ using Orleans;
 using Orleans.Streams;
 using System;
 using System.Collections.Concurrent;
+using System.Threading.Tasks;
 
 namespace DotNetty.Framework
 {
@@ -27,13 +28,12 @@ namespace DotNetty.Framework
                 var group = topics.GetOrAdd(topic, _ => new ExtendChannelOfClient.TopicGroup(new DefaultChannelGroup(topic, context.Executor)));
                 group.Channels.Add(context.Channel);
                 if (group.Handle == null)
-                    group.Handle = ExtendClientInfo.GetStream(cluster, topic)
+                    ExtendClientInfo.Wait(async () => group.Handle = await ExtendClientInfo.GetStream(cluster, topic)
                         .SubscribeAsync((message, _) =>
                         {
                             OnSendMessage?.Invoke(group.Channels, message);
-                            return System.Threading.Tasks.Task.CompletedTask;
-                        })
-                        .GetAwaiter().GetResult();
+                            return Task.CompletedTask;
+                        }));
             }
         }
 
@@ -47,7 +47,8 @@ namespace DotNetty.Framework
                 if (group.Channels.Count == 0)
                 {
                     topics.TryRemove(topic, out _);
-                    group.Handle?.UnsubscribeAsync().GetAwaiter().GetResult();
+                    if (group.Handle != null)
+                        ExtendClientInfo.Wait(group.Handle.UnsubscribeAsync);
                 }
             }
         }

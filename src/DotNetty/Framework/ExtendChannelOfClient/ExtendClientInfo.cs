@@ -4,6 +4,7 @@ using DotNetty.Transport.Channels;
 using Orleans;
 using Orleans.Streams;
 using System;
+using System.Threading.Tasks;
 
 namespace DotNetty.Framework
 {
@@ -27,9 +28,9 @@ namespace DotNetty.Framework
             var socket = context.Channel;
             socket.GetAttribute(channelKey).Set(channel);
             socket.GetAttribute(tokenKey).Set(token.ToString());
-            var handle = GetStream(cluster, channel)
-                .SubscribeAsync((message, _) => context.WriteAndFlushAsyncOfBinaryAsync(message))
-                .GetAwaiter().GetResult();
+            StreamSubscriptionHandle<string> handle = null;
+            Wait(async () => handle = await GetStream(cluster, channel)
+                .SubscribeAsync((message, _) => context.WriteAndFlushAsyncOfBinaryAsync(message)));
             socket.GetAttribute(handleKey).Set(handle);
         }
 
@@ -48,8 +49,16 @@ namespace DotNetty.Framework
         {
             channel.GetAttribute(channelKey).Remove();
             channel.GetAttribute(tokenKey).Remove();
-            channel.GetAttribute(handleKey).GetAndRemove()?.UnsubscribeAsync().GetAwaiter().GetResult();
+            var handle = channel.GetAttribute(handleKey).GetAndRemove();
+            if (handle != null)
+                Wait(handle.UnsubscribeAsync);
         }
+
+        /// <summary>
+        /// Waits for a call of the cluster client off the caller's thread: a worker runs on DotNetty's event loop,
+        /// where the call's continuation would be queued behind the wait.
+        /// </summary>
+        internal static void Wait(Func<Task> call) => Task.Run(call).GetAwaiter().GetResult();
 
         internal static IAsyncStream<string> GetStream(IClusterClient cluster, string name)
         {
