@@ -3,7 +3,7 @@ using DotNetty.Transport.Channels.Groups;
 using Orleans;
 using Orleans.Streams;
 using System;
-using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 
 namespace DotNetty.Framework
@@ -14,7 +14,8 @@ namespace DotNetty.Framework
     /// </summary>
     public static class ExtendClientGroup
     {
-        private static readonly ConcurrentDictionary<string, ExtendChannelOfClient.TopicGroup> topics = new ConcurrentDictionary<string, ExtendChannelOfClient.TopicGroup>();
+        // Every use is under a lock on it.
+        private static readonly Dictionary<string, ExtendChannelOfClient.TopicGroup> topics = new Dictionary<string, ExtendChannelOfClient.TopicGroup>();
 
         /// <summary>
         /// Set by the service: sends a pushed message to a group (IWebSocketEventTriggered.OnSendMessage).
@@ -25,7 +26,8 @@ namespace DotNetty.Framework
         {
             lock (topics)
             {
-                var group = topics.GetOrAdd(topic, _ => new ExtendChannelOfClient.TopicGroup(new DefaultChannelGroup(topic, context.Executor)));
+                if (!topics.TryGetValue(topic, out var group))
+                    topics[topic] = group = new ExtendChannelOfClient.TopicGroup(new DefaultChannelGroup(topic, context.Executor));
                 group.Channels.Add(context.Channel);
                 if (group.Handle == null)
                     ExtendClientInfo.Wait(async () => group.Handle = await ExtendClientInfo.GetStream(cluster, topic)
@@ -46,7 +48,7 @@ namespace DotNetty.Framework
                 group.Channels.Remove(context.Channel);
                 if (group.Channels.Count == 0)
                 {
-                    topics.TryRemove(topic, out _);
+                    topics.Remove(topic);
                     if (group.Handle != null)
                         ExtendClientInfo.Wait(group.Handle.UnsubscribeAsync);
                 }
