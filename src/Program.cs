@@ -208,42 +208,53 @@ namespace DotNetty.Main
         /// </summary>
         private static async Task StopSilo(DotNettyService<QueryMessageRequest, FunctionHttpContext> dotNetty)
         {
-            Console.WriteLine($"{DateTime.Now} ，准备进行资源清理！");
-
-            await dotNetty.ShutdownAsync();
-
-            if (ProviderOfServices.GetService<OrleansClientConnaction>().IsServiceActive(out var iClusterClient))
+            try
             {
-                await iClusterClient.Close();
-                Console.WriteLine($"Orleans IClusterClient Closed.");
-            }
+                Console.WriteLine($"{DateTime.Now} ，准备进行资源清理！");
 
-            using (IDbConnection dbConnection = iDBFactory.Create(false))
-            {
-                var clientServices = dbConnection.GetList<ClientServices>("where [host] = @host and [port] = @port", 
-                    new { host = dotNettyConfig.Host, port = dotNettyConfig.Port });
-                if (clientServices != null)
+                await dotNetty.ShutdownAsync();
+
+                if (ProviderOfServices.GetService<OrleansClientConnaction>().IsServiceActive(out var iClusterClient))
                 {
-                    var hb = clientServices.Where(a=>a.status == Convert.ToInt32(ClientServiceStatus.ActiveOfUp));
-                    // Every row for this address is marked down, but only when at least one of
-                    // them is still up.
-                    if (hb?.Count() > 0)
+                    await iClusterClient.Close();
+                    Console.WriteLine($"Orleans IClusterClient Closed.");
+                }
+
+                using (IDbConnection dbConnection = iDBFactory.Create(false))
+                {
+                    var clientServices = dbConnection.GetList<ClientServices>("where [host] = @host and [port] = @port", 
+                        new { host = dotNettyConfig.Host, port = dotNettyConfig.Port });
+                    if (clientServices != null)
                     {
-                        foreach (var item in clientServices)
+                        var hb = clientServices.Where(a=>a.status == Convert.ToInt32(ClientServiceStatus.ActiveOfUp));
+                        // Every row for this address is marked down, but only when at least one of
+                        // them is still up.
+                        if (hb?.Count() > 0)
                         {
-                            item.status = Convert.ToInt32(ClientServiceStatus.CloseOfDown);
-                            item.endHeartbeatTime = DateTime.UtcNow;
-                            dbConnection.Update(item);
+                            foreach (var item in clientServices)
+                            {
+                                item.status = Convert.ToInt32(ClientServiceStatus.CloseOfDown);
+                                item.endHeartbeatTime = DateTime.UtcNow;
+                                dbConnection.Update(item);
+                            }
+                            Console.WriteLine($"{dotNettyConfig.Host}:{dotNettyConfig.Port} 服务服务状态已更新");
                         }
-                        Console.WriteLine($"{dotNettyConfig.Host}:{dotNettyConfig.Port} 服务服务状态已更新");
                     }
                 }
+
+
+                Console.WriteLine($"{DateTime.Now} ，服务程序已正常退出！");
             }
-
-
-            Console.WriteLine($"{DateTime.Now} ，服务程序已正常退出！");
-            // Without this signal Main and the exit handlers would wait forever.
-            siloStopped.Set();
+            catch (Exception e)
+            {
+                File.AppendAllText($"error.txt", $"\n{DateTime.Now} " + e.TryToJson());
+                Console.WriteLine(e.Message);
+            }
+            finally
+            {
+                // Without this signal Main and the exit handlers would wait forever.
+                siloStopped.Set();
+            }
         }
     }
 }

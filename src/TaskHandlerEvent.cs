@@ -125,15 +125,16 @@ namespace DotNetty.Main
         private static void INIIChannelWorker()
         {
             //获取所有实现IChannelWorker类的实例
-            var workerTypes = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes().Where(t => t.GetInterfaces().Contains(typeof(IChannelWorker)))).ToArray();
+            var workerTypes = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes().Where(t => t.IsClass && !t.IsAbstract && t.GetInterfaces().Contains(typeof(IChannelWorker)))).ToArray();
             foreach (var item in workerTypes)
             {
                 //获取构造函数需要的参数类型
+                var constructor = item.GetConstructors().OrderByDescending(a => a.GetParameters().Length).First();
                 Type[] parsTypes = new Type[] { };
                 object[] parsValues = new object[] { };
-                if (item.GetConstructors().Single().GetParameters().Count() > 0)
+                if (constructor.GetParameters().Count() > 0)
                 {
-                    parsTypes = item.GetConstructors().Single().GetParameters().Select(a => a.ParameterType).ToArray();
+                    parsTypes = constructor.GetParameters().Select(a => a.ParameterType).ToArray();
                     parsValues = new object[parsTypes.Length];
                     for (int i = 0; i < parsTypes.Count(); i++)
                     {

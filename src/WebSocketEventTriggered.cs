@@ -44,16 +44,23 @@ namespace DotNetty.Main
 
         /// <summary>
         /// Reports the channel offline to the cluster only when it is reachable, but always clears
-        /// the local binding so the socket no longer counts as bound.
+        /// the local binding so the socket no longer counts as bound; a failed report is logged.
         /// </summary>
         public async void OnClose(IChannel context)
         {
             if(!string.IsNullOrWhiteSpace(ExtendClientInfo.GetChannel(context)))
             {
-                if(iClient.IsServiceActive(out var iClusterClient))
+                try
                 {
-                    var iChannel = iClusterClient.GetGrain<IChannelService>(ExtendClientInfo.GetChannel(context));
-                    await iChannel.Offline(config.Title);
+                    if(iClient.IsServiceActive(out var iClusterClient))
+                    {
+                        var iChannel = iClusterClient.GetGrain<IChannelService>(ExtendClientInfo.GetChannel(context));
+                        await iChannel.Offline(config.Title);
+                    }
+                }
+                catch(Exception e)
+                {
+                    File.AppendAllText($"error.txt", $"\n{DateTime.Now} " + JsonConvert.SerializeObject(e));
                 }
                 ExtendClientInfo.ClearChannel(context);
             }
@@ -94,9 +101,7 @@ namespace DotNetty.Main
                     if (string.IsNullOrWhiteSpace(channel))
                     {
                         DoWorkResponse doWorkResponse1 = new DoWorkResponse();
-                        // This error echoes the target channel as its token, while the other
-                        // replies use the message token.
-                        doWorkResponse1.Token = message.ToChannel;
+                        doWorkResponse1.Token = message.Token;
                         doWorkResponse1.Code = CodeResult.Error;
                         doWorkResponse1.Body = "Channel is null";
                         doWorkResponse1.TaskRunTimeOfMilliseconds = 1.0;

@@ -52,7 +52,7 @@ namespace DotNetty.Main
                         Token = message.Token,
                         Code = Core.Framework.CodeResult.TaskErrorOfAwait,
                         Command = message.CommandText,
-                        Info = ex?.InnerException?.Message
+                        Info = (ex.InnerException ?? ex).Message
                     }).ConfigureAwait(false);
 
                     return;

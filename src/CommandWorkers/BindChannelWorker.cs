@@ -36,14 +36,18 @@ namespace DotNetty.Main.CommandWorkers
             {
                 if (bindChannel(context.Message))
                 {
-                    string channel = context.Message.Parameter;
+                    // The parameter is a channel token (the WSToken of a login): only the channel it was given for is bound.
+                    Guid.TryParse(context.Message.Parameter, out Guid token);
+                    string channel = await clusterClient.GetGrain<IBuildChannelToken>(token).GetChannel();
+                    if (string.IsNullOrWhiteSpace(channel))
+                        return GetErrorResponseOfParameterValidationFailed(context, "Token is invalid");
                     var grain = clusterClient.GetGrain<IChannelService>(channel);
                     List<string> subscribes = await grain.GetSubscribes();
                     foreach (var item in subscribes)
                     {
                         context.ChannelHandlerContext.Subscribe(item, clusterClient);
                     }
-                    context.ChannelHandlerContext.BindChannel(channel, Guid.Empty, clusterClient);
+                    context.ChannelHandlerContext.BindChannel(channel, token, clusterClient);
                     await grain.GoOnline(config.Title);
                     resultData = subscribes;
                 }

@@ -161,7 +161,7 @@ namespace DotNetty.Main.CommandWorkers
                     }
 
                     var outChannel = (result as FunctionResult<object>).Channel;
-                    if (!string.IsNullOrWhiteSpace(outChannel))
+                    if (!string.IsNullOrWhiteSpace(outChannel) && (string.IsNullOrWhiteSpace(channel) || !(result as FunctionResult<object>).IsChangeChannel))
                     {
                         //新建Token
                         var newToken = await BindChannel(cluster, outChannel, context);
@@ -175,13 +175,13 @@ namespace DotNetty.Main.CommandWorkers
                         var ChannelGrain = cluster.GetGrain<IChannelService>(channel);
                         await ChannelGrain.Offline(config.Title);
 
+                        var oldToken = context.ChannelHandlerContext.GetChannelToken();
                         //解除绑定
                         context.ChannelHandlerContext.ClearChannel();
 
                         if (!string.IsNullOrWhiteSpace(outChannel))
                         {
                             //解除Token与当前链接通道的绑定关系
-                            var oldToken = context.ChannelHandlerContext.GetChannelToken();
                             await cluster.GetGrain<IBuildChannelToken>(oldToken).ClearToken();
 
                             //新建Token

@@ -64,6 +64,10 @@ namespace DotNetty.Main.CommandWorkers
                     resultData = "1";
                 }
             }
+            else
+            {
+                return GetErrorResponseOfOrleansNotActive(context);
+            }
             return GetWorkResponse(context, resultData);
         }
 

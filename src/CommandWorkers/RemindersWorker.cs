@@ -35,9 +35,9 @@ namespace DotNetty.Main.CommandWorkers
                         if (item.Value.LastRunTime != null)
                         {
                             TimeSpan? span = DateTime.Now - item.Value.LastRunTime;
-                            if (span?.Minutes > 0)
+                            if (span?.TotalMinutes >= 1)
                             {
-                                te = span?.Minutes.ToString() + " 分钟前";
+                                te = ((int)span.Value.TotalMinutes).ToString() + " 分钟前";
                             }
                             else
                             {

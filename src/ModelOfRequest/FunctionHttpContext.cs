@@ -88,7 +88,7 @@ namespace DotNetty.Main.ModelOfRequest
                     }
 
                     result[key] = value;
-                    if (i == count - 1 && queryString[i] == '&')
+                    if (index < 0 && i == count - 1 && queryString[i] == '&')
                     {
                         result[key] = string.Empty;
                     }

@@ -67,7 +67,7 @@ namespace DotNetty.Main.Tests
         public async Task EditStateAndTemporaryFunction()
         {
             using var client = await WithModule("edit");
-            await client.Call("iTool Bind Channel", "editor");
+            await client.Login("editor");
             await client.Call("iTool Cloud EnterEdit edit", new { ScriptContext = "module.exports = () => 'draft';" });
             Assert.Equal("module.exports = () => 'draft';", (string)(await client.Call("iTool Cloud Get edit"))["Body"]["scriptContent"]);
             await client.Call("iTool Cloud ExitEdit edit", new { ScriptContext = "module.exports = () => 'saved';" });

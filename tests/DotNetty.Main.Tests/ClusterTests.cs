@@ -17,10 +17,14 @@ namespace DotNetty.Main.Tests
         public ClusterTests(Gateway gateway) => this.gateway = gateway;
 
         [Fact]
-        public async Task BindChannelAndItsInfo()
+        public async Task BindChannelByItsTokenAndItsInfo()
         {
+            using var owner = await Client.Open(gateway.Port);
+            var token = await owner.Login("bind-a");
             using var client = await Client.Open(gateway.Port);
-            Assert.Equal(JTokenType.Array, (await client.Call("iTool Bind Channel", "bind-a"))["Body"].Type);
+            Assert.Equal("Token is invalid", (string)(await client.Call("iTool Bind Channel", "bind-a"))["Info"]);
+            Assert.Equal("channel is null", (string)(await client.Call("iTool Subscribe Channel", "news"))["Info"]);
+            Assert.Equal(JTokenType.Array, (await client.Call("iTool Bind Channel", token))["Body"].Type);
             var info = await client.Call("iTool Bind ChannelInfo", "{\"name\":\"A\"}");
             Assert.Equal("{\"name\":\"A\"}", (string)info["Body"]);
         }
@@ -45,8 +49,8 @@ namespace DotNetty.Main.Tests
             using var subscriber = await Client.Open(gateway.Port);
             using var sender = await Client.Open(gateway.Port);
             Assert.Equal("channel is null", (string)(await subscriber.Call("iTool Subscribe Channel", "news"))["Info"]);
-            await subscriber.Call("iTool Bind Channel", "reader");
-            await sender.Call("iTool Bind Channel", "writer");
+            await subscriber.Login("reader");
+            await sender.Login("writer");
             Assert.Equal("news", (string)(await subscriber.Call("iTool Subscribe Channel", "news"))["Body"]);
 
             await sender.Send(new { Token = "t1", ToChannel = "news", Parameter = "first", Handel = 1, IsGroup = true });
@@ -64,8 +68,8 @@ namespace DotNetty.Main.Tests
         {
             using var alice = await Client.Open(gateway.Port);
             using var bob = await Client.Open(gateway.Port);
-            await alice.Call("iTool Bind Channel", "alice");
-            await bob.Call("iTool Bind Channel", "bob");
+            await alice.Login("alice");
+            await bob.Login("bob");
             var start = DateTime.Now.AddMinutes(-1);
             foreach (var text in new[] { "one", "two", "three" })
             {

@@ -50,12 +50,12 @@ namespace DotNetty.Main.Tests
             using var sender = await Client.Open(gateway.Port);
             await sender.Send(new { Token = "t", ToChannel = "relay-b", Parameter = "hi", Handel = 1 });
             var unbound = await sender.Receive();
-            Assert.Equal("relay-b", (string)unbound["Token"]);
+            Assert.Equal("t", (string)unbound["Token"]);
             Assert.Equal("Channel is null", (string)unbound["Body"]);
 
             using var receiver = await Client.Open(gateway.Port);
-            await receiver.Call("iTool Bind Channel", "relay-b");
-            await sender.Call("iTool Bind Channel", "relay-a");
+            await receiver.Login("relay-b");
+            await sender.Login("relay-a");
             await sender.Send(new { Token = "t2", ToChannel = "relay-b", Parameter = "hello", Handel = 1 });
             var ack = await sender.Receive();
             Assert.Equal("t2", (string)ack["Token"]);
@@ -78,7 +78,7 @@ namespace DotNetty.Main.Tests
 
             using var second = await Client.Open(gateway.Port, token);
             using var sender = await Client.Open(gateway.Port);
-            await sender.Call("iTool Bind Channel", "again-sender");
+            await sender.Login("again-sender");
             await Task.Delay(500);
             await sender.Send(new { Token = "t", ToChannel = "again", Parameter = "back", Handel = 1 });
             Assert.Equal("back", (string)(await second.Receive())["parameter"]);

@@ -199,6 +199,15 @@ namespace DotNetty.Main.Tests
             return reply;
         }
 
+        /// <summary>
+        /// Adds the developer and logs in, which binds the socket to the channel of that name; gives the channel's token.
+        /// </summary>
+        public async Task<string> Login(string user)
+        {
+            await Call("iTool Developer Add", new { User = user, Password = "p" });
+            return (string)(await Call("iTool Developer Login", new { User = user, Password = "p" }))["WSToken"];
+        }
+
         public void Dispose() => Socket.Dispose();
     }
 }

@@ -1,8 +1,14 @@
+using DotNetty.Codecs.Http.WebSockets;
+using DotNetty.Framework;
 using DotNetty.Framework.BaseTriggers;
 using DotNetty.Main.CommandOfParameter;
 using DotNetty.Main.CommandWorkers;
 using DotNetty.Main.HttpWorkers;
 using DotNetty.Main.ModelOfRequest;
+using DotNetty.Transport.Channels;
+using DotNetty.Transport.Channels.Embedded;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DotNetty.Main.Tests
@@ -14,6 +20,33 @@ namespace DotNetty.Main.Tests
     {
         private class CommandTrigger : AbstractCommandTrigger
         {
+        }
+
+        // A worker of an abstract base class and with two constructors, as a loaded assembly may hold.
+        public abstract class TestWorkerBase : IChannelWorker
+        {
+            public int SecondOfTimeOut { get; set; } = 10;
+
+            public Task<DoWorkResponse> DoWorking<TMessage>(HandleDoWorkingContext<TMessage> context) where TMessage : AbstractMessage
+            {
+                return Task.FromResult(new DoWorkResponse { Token = context.Message.Token, Body = "twice" });
+            }
+
+            public bool IsUseWorking<TMessage>(TMessage message) where TMessage : AbstractMessage
+            {
+                return message.CommandText == "iTool Test Twice";
+            }
+        }
+
+        public class TwoConstructorsWorker : TestWorkerBase
+        {
+            public TwoConstructorsWorker()
+            {
+            }
+
+            public TwoConstructorsWorker(ConfigInfo config)
+            {
+            }
         }
 
         [Fact]
@@ -45,6 +78,11 @@ namespace DotNetty.Main.Tests
             Assert.IsType<DatabaseConfigurationWorker>(trigger.GetCommandWorker(new QueryMessageRequest { CommandText = "iTool Excuted Sql" }));
             Assert.IsType<NotifyMessageWorker>(trigger.GetCommandWorker(new QueryMessageRequest { CommandText = "iTool Sesstion IntoChannel" }));
             Assert.Null(trigger.GetCommandWorker(new QueryMessageRequest { CommandText = "iTool Nothing" }));
+            Assert.IsType<TwoConstructorsWorker>(trigger.GetCommandWorker(new QueryMessageRequest { CommandText = "iTool Test Twice" }));
+
+            var socket = new EmbeddedChannel(new ChannelHandlerAdapter());
+            new TaskHandlerEvent<QueryMessageRequest>().Command(socket.Pipeline.FirstContext(), new QueryMessageRequest { Token = "t", CommandText = "iTool Test Twice" });
+            Assert.Contains("\"Body\":\"twice\"", socket.ReadOutbound<BinaryWebSocketFrame>().Content.ToString(Encoding.UTF8));
 
             var http = new HttpEventTriggered<FunctionHttpContext>();
             Assert.IsType<HeartbeatWorker>(http.GetHttpWorker(new FunctionHttpContext { Path = "/heartbeat" }));

@@ -2,7 +2,9 @@ using Core.DataAccess.Model;
 using Dapper;
 using System;
 using System.Data.SqlClient;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace DotNetty.Main.Tests
@@ -52,6 +54,31 @@ namespace DotNetty.Main.Tests
             Assert.True(program.Stop());
             Assert.Contains("服务程序已正常退出", program.Output.ToString());
             Assert.Equal((int)ClientServiceStatus.CloseOfDown, Assert.Single(Rows(port)).status);
+        }
+
+        [Fact]
+        public void StopExitsWhenTheDatabaseIsGone()
+        {
+            // A database of its own on the server "elsewhere", removed while the program runs.
+            using (var master = new SqlConnection("Data Source=elsewhere;database=master"))
+            {
+                master.Open();
+                new SqlCommand("CREATE DATABASE [Project.Orleans]", master).ExecuteNonQuery();
+            }
+            using (var database = new SqlConnection("Data Source=elsewhere;database=Project.Orleans"))
+            {
+                database.Open();
+                new SqlCommand(File.ReadAllText(Path.Combine(Gateway.Root, "src", "ClientServices.sql")), database).ExecuteNonQuery();
+            }
+            var port = Gateway.FreePort();
+            var program = gateway.Start("src", "DotNetty.Main.dll", "Hello World", $"-netty:{port}@gone", "-sql:elsewhere@sa,sa");
+            var until = DateTime.Now.AddSeconds(30);
+            using (var database = new SqlConnection("Data Source=elsewhere;database=Project.Orleans"))
+                while (!database.GetList<ClientServices>("where [port] = @port", new { port }).Any() && DateTime.Now < until)
+                    Thread.Sleep(200);
+            Directory.Delete(Path.Combine(gateway.WorkDir, "SqlServerData", "elsewhere"), true);
+
+            Assert.True(program.Stop());
         }
     }
 }

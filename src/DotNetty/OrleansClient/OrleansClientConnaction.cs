@@ -134,7 +134,7 @@ namespace DotNetty.OrleansClient
                 // Only an unavailable silo is retried; any other error ends the connect at once.
                 if (exception.GetType() != typeof(SiloUnavailableException))
                 {
-                    Console.WriteLine("Cluster client failed to connect to cluster with unexpected error.  Exception: " + exception.InnerException.Message);
+                    Console.WriteLine("Cluster client failed to connect to cluster with unexpected error.  Exception: " + (exception.InnerException ?? exception).Message);
                     return false;
                 }
                 attempt++;

@@ -37,7 +37,8 @@ namespace DotNetty.Framework.BaseTriggers
     internal static class Workers
     {
         /// <summary>
-        /// One instance of every class that implements T, its constructor's parameters taken from ProviderOfServices.
+        /// One instance of every class that implements T, through its constructor with the most parameters, taken
+        /// from ProviderOfServices.
         /// </summary>
         public static List<T> CreateAll<T>()
         {
@@ -45,7 +46,7 @@ namespace DotNetty.Framework.BaseTriggers
                 .Where(a => !a.IsDynamic)
                 .SelectMany(a => a.GetTypes())
                 .Where(t => t.IsClass && !t.IsAbstract && typeof(T).IsAssignableFrom(t))
-                .Select(t => (T)Activator.CreateInstance(t, t.GetConstructors().Single().GetParameters()
+                .Select(t => (T)Activator.CreateInstance(t, t.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First().GetParameters()
                     .Select(p => ProviderOfServices.GetService(p.ParameterType)).ToArray()))
                 .ToList();
         }
