@@ -65,17 +65,17 @@ namespace DotNetty.Main.Tests
                 master.Open();
                 new SqlCommand("CREATE DATABASE [Project.Orleans]", master).ExecuteNonQuery();
             }
+            var port = Gateway.FreePort();
+            Started program;
             using (var database = new SqlConnection("Data Source=elsewhere;database=Project.Orleans"))
             {
                 database.Open();
                 new SqlCommand(File.ReadAllText(Path.Combine(Gateway.Root, "src", "ClientServices.sql")), database).ExecuteNonQuery();
-            }
-            var port = Gateway.FreePort();
-            var program = gateway.Start("src", "DotNetty.Main.dll", "Hello World", $"-netty:{port}@gone", "-sql:elsewhere@sa,sa");
-            var until = DateTime.Now.AddSeconds(30);
-            using (var database = new SqlConnection("Data Source=elsewhere;database=Project.Orleans"))
+                program = gateway.Start("src", "DotNetty.Main.dll", "Hello World", $"-netty:{port}@gone", "-sql:elsewhere@sa,sa");
+                var until = DateTime.Now.AddSeconds(30);
                 while (!database.GetList<ClientServices>("where [port] = @port", new { port }).Any() && DateTime.Now < until)
                     Thread.Sleep(200);
+            }
             Directory.Delete(Path.Combine(gateway.WorkDir, "SqlServerData", "elsewhere"), true);
 
             Assert.True(program.Stop());
