@@ -39,11 +39,11 @@ namespace DotNetty.Main
                     // Expected form: -sql:server@user,password. A missing '@' or ',' throws an
                     // index error before startup continues.
                     var convertData = item.Replace("-sql:", "").Split('@');
-                    var aa_bb = convertData[1].Split(',')[0];
-                    var aa_cc = convertData[1].Split(',')[1];
+                    var uid = convertData[1].Split(',')[0];
+                    var pwd = convertData[1].Split(',')[1];
 
-                    AppSetting.SetValue("ConnectionStrings:MSSQL", $"Data Source={convertData[0]};database=Project.Orleans;uid={aa_bb};pwd={aa_cc};MultipleActiveResultSets=true;");
-                    Console.WriteLine($"ConnectionStrings:MSSQL - Data Source={convertData[0]};database=Project.Orleans;uid={aa_bb};pwd=******;MultipleActiveResultSets=true;");
+                    AppSetting.SetValue("ConnectionStrings:MSSQL", $"Data Source={convertData[0]};database=Project.Orleans;uid={uid};pwd={pwd};MultipleActiveResultSets=true;");
+                    Console.WriteLine($"ConnectionStrings:MSSQL - Data Source={convertData[0]};database=Project.Orleans;uid={uid};pwd=******;MultipleActiveResultSets=true;");
                     continue;
                 }
 
@@ -54,16 +54,16 @@ namespace DotNetty.Main
                 {
                     // Expected form: -rabbit:host,port@user,password.
                     var convertData = item.Replace("-rabbit:", "").Split('@');
-                    var aa = convertData[0].Split(',')[0];
-                    var bb = convertData[0].Split(',')[1];
+                    hostname = convertData[0].Split(',')[0];
+                    port = convertData[0].Split(',')[1];
 
-                    var aa_bb = convertData[1].Split(',')[0];
-                    var aa_cc = convertData[1].Split(',')[1];
+                    userName = convertData[1].Split(',')[0];
+                    password = convertData[1].Split(',')[1];
 
-                    AppSetting.SetValue("RabbitMQ:HostName", aa);
-                    AppSetting.SetValue("RabbitMQ:Port", bb);
-                    AppSetting.SetValue("RabbitMQ:UserName", aa_bb);
-                    AppSetting.SetValue("RabbitMQ:Password", aa_cc);
+                    AppSetting.SetValue("RabbitMQ:HostName", hostname);
+                    AppSetting.SetValue("RabbitMQ:Port", port);
+                    AppSetting.SetValue("RabbitMQ:UserName", userName);
+                    AppSetting.SetValue("RabbitMQ:Password", password);
 
                     Console.WriteLine($"RabbitMQ:HostName - {AppSetting.GetValue("RabbitMQ:HostName")}");
                     Console.WriteLine($"RabbitMQ:Port - {AppSetting.GetValue("RabbitMQ:Port")}");
@@ -159,15 +159,15 @@ namespace DotNetty.Main
 
 
 
-                    var aa = new ClientServices();
-                    aa.host = dotNettyConfig.Host;
-                    aa.port = dotNettyConfig.Port;
-                    aa.status = Convert.ToInt32(ClientServiceStatus.ActiveOfUp);
-                    aa.isWss = dotNettyConfig.IsWss;
-                    aa.createTime = DateTime.UtcNow;
-                    aa.endHeartbeatTime = DateTime.UtcNow;
+                    var clientService = new ClientServices();
+                    clientService.host = dotNettyConfig.Host;
+                    clientService.port = dotNettyConfig.Port;
+                    clientService.status = Convert.ToInt32(ClientServiceStatus.ActiveOfUp);
+                    clientService.isWss = dotNettyConfig.IsWss;
+                    clientService.createTime = DateTime.UtcNow;
+                    clientService.endHeartbeatTime = DateTime.UtcNow;
 
-                    dbConnection.Insert(aa);
+                    dbConnection.Insert(clientService);
                 }
 
                 // 捕获停止命令，用于在控制台捕获 强制退出的快捷键
@@ -226,10 +226,10 @@ namespace DotNetty.Main
                         new { host = dotNettyConfig.Host, port = dotNettyConfig.Port });
                     if (clientServices != null)
                     {
-                        var hb = clientServices.Where(a=>a.status == Convert.ToInt32(ClientServiceStatus.ActiveOfUp));
+                        var upServices = clientServices.Where(a=>a.status == Convert.ToInt32(ClientServiceStatus.ActiveOfUp));
                         // Every row for this address is marked down, but only when at least one of
                         // them is still up.
-                        if (hb?.Count() > 0)
+                        if (upServices?.Count() > 0)
                         {
                             foreach (var item in clientServices)
                             {
