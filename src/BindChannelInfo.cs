@@ -32,8 +32,8 @@ namespace DotNetty.Main
                 // Guid.Parse throws on a token that is not a GUID, and the exception goes back to
                 // the caller.
                 Guid tokenGUID = Guid.Parse(token);
-                var cmd = cluster.GetGrain<IBuildChannelToken>(tokenGUID);
-                var channel = await cmd.GetChannel();
+                var tokenGrain = cluster.GetGrain<IBuildChannelToken>(tokenGUID);
+                var channel = await tokenGrain.GetChannel();
 
                 if (!string.IsNullOrWhiteSpace(channel))
                 {

@@ -100,38 +100,38 @@ namespace DotNetty.Main
                     // publish.
                     if (string.IsNullOrWhiteSpace(channel))
                     {
-                        DoWorkResponse doWorkResponse1 = new DoWorkResponse();
-                        doWorkResponse1.Token = message.Token;
-                        doWorkResponse1.Code = CodeResult.Error;
-                        doWorkResponse1.Body = "Channel is null";
-                        doWorkResponse1.TaskRunTimeOfMilliseconds = 1.0;
-                        await context.WriteAndFlushAsyncOfBinaryAsync(doWorkResponse1);
+                        DoWorkResponse doWorkResponse = new DoWorkResponse();
+                        doWorkResponse.Token = message.Token;
+                        doWorkResponse.Code = CodeResult.Error;
+                        doWorkResponse.Body = "Channel is null";
+                        doWorkResponse.TaskRunTimeOfMilliseconds = 1.0;
+                        await context.WriteAndFlushAsyncOfBinaryAsync(doWorkResponse);
                     }
                     else
                     {
                         if (iClient.IsServiceActive(out var iClusterClient))
                         {
-                            var IN = iClusterClient.GetGrain<INotifyService>(message.ToChannel);
+                            var notifyService = iClusterClient.GetGrain<INotifyService>(message.ToChannel);
                             // The sender's own channel is passed with the message so receivers can
                             // tell where it came from.
-                            await IN.Publish(message.Parameter, channel);
-                            DoWorkResponse doWorkResponse1 = new DoWorkResponse();
-                            doWorkResponse1.Token = message.Token;
-                            doWorkResponse1.Code = CodeResult.Success;
-                            doWorkResponse1.Body = 1;
-                            doWorkResponse1.TaskRunTimeOfMilliseconds = 1.0;
-                            await context.WriteAndFlushAsyncOfBinaryAsync(doWorkResponse1);
+                            await notifyService.Publish(message.Parameter, channel);
+                            DoWorkResponse doWorkResponse = new DoWorkResponse();
+                            doWorkResponse.Token = message.Token;
+                            doWorkResponse.Code = CodeResult.Success;
+                            doWorkResponse.Body = 1;
+                            doWorkResponse.TaskRunTimeOfMilliseconds = 1.0;
+                            await context.WriteAndFlushAsyncOfBinaryAsync(doWorkResponse);
                         }
                         else
                         {
-                            DoWorkResponse doWorkResponse1 = new DoWorkResponse();
-                            doWorkResponse1.Token = message.Token;
-                            doWorkResponse1.Code = CodeResult.OrleansServiceNotActive;
+                            DoWorkResponse doWorkResponse = new DoWorkResponse();
+                            doWorkResponse.Token = message.Token;
+                            doWorkResponse.Code = CodeResult.OrleansServiceNotActive;
                             // Tells the client to retry after 2 seconds while the cluster is
                             // unreachable.
-                            doWorkResponse1.RetryDelayedOfSecond = 2;
-                            doWorkResponse1.TaskRunTimeOfMilliseconds = 1.0;
-                            await context.WriteAndFlushAsyncOfBinaryAsync(doWorkResponse1);
+                            doWorkResponse.RetryDelayedOfSecond = 2;
+                            doWorkResponse.TaskRunTimeOfMilliseconds = 1.0;
+                            await context.WriteAndFlushAsyncOfBinaryAsync(doWorkResponse);
                         }
                     }
                 }

@@ -18,7 +18,7 @@ namespace DotNetty.Main.CommandWorkers
             where TMessage : AbstractMessage
         {
             object result = null;
-            if (GetClusterClientAsync(out IClusterClient cluster))
+            if (GetClusterClient(out IClusterClient cluster))
             {
                 var parameter = context.Message.GetParameterModel<APIJSONParameter>();
                 var title = parameter.Connaction.Title;

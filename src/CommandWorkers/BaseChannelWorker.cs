@@ -14,7 +14,7 @@ namespace DotNetty.Main.CommandWorkers
 {
     public class BaseChannelWorker
     {
-        public bool GetClusterClientAsync(out IClusterClient cluster)
+        public bool GetClusterClient(out IClusterClient cluster)
         {
             var orleansConnaction = ProviderOfServices.GetService<OrleansClientConnaction>();
 
@@ -30,7 +30,7 @@ namespace DotNetty.Main.CommandWorkers
             {
                 Token = context.Message.Token,
                 Command = context.Message.CommandText,
-                Code = Core.Framework.CodeResult.Success200,
+                Code = CodeResult.Success200,
                 Body = body,
 
                 TaskRunTimeOfMilliseconds = GetTimeDifference(context.Message)
@@ -68,7 +68,7 @@ namespace DotNetty.Main.CommandWorkers
             {
                 Token = context.Message.Token,
                 Command = context.Message.CommandText,
-                Code = Core.Framework.CodeResult.WorkerisNull10004,
+                Code = CodeResult.WorkerisNull10004,
                 RetryDelayedOfSecond = 0,
 
                 TaskRunTimeOfMilliseconds = GetTimeDifference(context.Message)
@@ -121,11 +121,7 @@ namespace DotNetty.Main.CommandWorkers
         private double GetTimeDifference<TMessage>(TMessage message)
             where TMessage : AbstractMessage
         {
-            TimeSpan ts1 = new TimeSpan(message.TaskStartDateTime.Ticks);
-            TimeSpan ts2 = new TimeSpan(DateTime.Now.Ticks);
-            TimeSpan ts = ts2.Subtract(ts1);
-
-            return ts.TotalMilliseconds;
+            return DateTime.Now.Subtract(message.TaskStartDateTime).TotalMilliseconds;
         }
     }
 

@@ -32,7 +32,7 @@ namespace DotNetty.Main.CommandWorkers
             where TMessage : AbstractMessage
         {
             object resultData = null;
-            if (GetClusterClientAsync(out IClusterClient clusterClient))
+            if (GetClusterClient(out IClusterClient clusterClient))
             {
                 if (bindChannel(context.Message))
                 {

@@ -37,8 +37,8 @@ namespace DotNetty.Main.CommandWorkers
             IClusterClient cluster;
             object result = new object();
 
-            //1、先验证当前Service是否正常
-            if (GetClusterClientAsync(out cluster))
+            //先验证当前Service是否正常
+            if (GetClusterClient(out cluster))
             {
                 //--获取
                 if (this.get(context.Message))
@@ -56,9 +56,9 @@ namespace DotNetty.Main.CommandWorkers
 
                     this.iNodeInstallPackage.InstallPackages(message =>
                     {
-                        string streamAccount = AppSetting.GetValue("RabbitMQ:NameOfStream");
-                        var msg = cluster.GetStreamProvider(streamAccount).GetStream<string>("installpackage".ToGuid(), "SiloServiceStream");
-                        msg.OnNextAsync(JsonConvert.SerializeObject(message));
+                        string streamProviderName = AppSetting.GetValue("RabbitMQ:NameOfStream");
+                        var stream = cluster.GetStreamProvider(streamProviderName).GetStream<string>("installpackage".ToGuid(), "SiloServiceStream");
+                        stream.OnNextAsync(JsonConvert.SerializeObject(message));
                     }, parameter.Packages);
 
                     result = "1";
@@ -73,9 +73,9 @@ namespace DotNetty.Main.CommandWorkers
 
                     var installMessage = this.iCloudFunction.Add(message =>
                     {
-                        string streamAccount = AppSetting.GetValue("RabbitMQ:NameOfStream");
-                        var msg = cluster.GetStreamProvider(streamAccount).GetStream<string>("scriptbudiler".ToGuid(), "SiloServiceStream");
-                        msg.OnNextAsync(JsonConvert.SerializeObject(message));
+                        string streamProviderName = AppSetting.GetValue("RabbitMQ:NameOfStream");
+                        var stream = cluster.GetStreamProvider(streamProviderName).GetStream<string>("scriptbudiler".ToGuid(), "SiloServiceStream");
+                        stream.OnNextAsync(JsonConvert.SerializeObject(message));
                     }, new Function()
                     {
                         modulePath = "./CloudFunctions/" + parameter.ModuleName,
@@ -88,9 +88,9 @@ namespace DotNetty.Main.CommandWorkers
                     {
                         this.iNodeInstallPackage.InstallPackages(message =>
                         {
-                            string streamAccount = AppSetting.GetValue("RabbitMQ:NameOfStream");
-                            var msg = cluster.GetStreamProvider(streamAccount).GetStream<string>("installpackage".ToGuid(), "SiloServiceStream");
-                            msg.OnNextAsync(JsonConvert.SerializeObject(message));
+                            string streamProviderName = AppSetting.GetValue("RabbitMQ:NameOfStream");
+                            var stream = cluster.GetStreamProvider(streamProviderName).GetStream<string>("installpackage".ToGuid(), "SiloServiceStream");
+                            stream.OnNextAsync(JsonConvert.SerializeObject(message));
                         }, parameter.Packages);
                     }
 
@@ -118,8 +118,8 @@ namespace DotNetty.Main.CommandWorkers
                 //--根据Module获取信息
                 else if (this.getModuleByName(context.Message, out moduleName))
                 {
-                    var getMoudleDetail = cluster.GetGrain<IEditCloudFunction>(moduleName);
-                    result = await getMoudleDetail.GetDetail();
+                    var detailGrain = cluster.GetGrain<IEditCloudFunction>(moduleName);
+                    result = await detailGrain.GetDetail();
                 }
                 //--执行云方法
                 else if (this.run(context.Message, out moduleName))
@@ -172,8 +172,8 @@ namespace DotNetty.Main.CommandWorkers
                     }
                     else if ((result as FunctionResult<object>).IsChangeChannel)
                     {
-                        var ChannelGrain = cluster.GetGrain<IChannelService>(channel);
-                        await ChannelGrain.Offline(config.Title);
+                        var channelGrain = cluster.GetGrain<IChannelService>(channel);
+                        await channelGrain.Offline(config.Title);
 
                         var oldToken = context.ChannelHandlerContext.GetChannelToken();
                         //解除绑定
@@ -356,16 +356,16 @@ namespace DotNetty.Main.CommandWorkers
 
         private bool GetModuleName<TMessage>(TMessage message, string command, out string moduleName) where TMessage : AbstractMessage
         {
-            var panduan = this.TrimAndToLower(message.CommandText).StartsWith(this.TrimAndToLower(command));
+            var isMatch = this.TrimAndToLower(message.CommandText).StartsWith(this.TrimAndToLower(command));
 
-            if (panduan)
+            if (isMatch)
             {
-                var tokenArry = message.CommandText.Split(" ");
+                var words = message.CommandText.Split(" ");
 
-                panduan = tokenArry.Length == 4;
+                isMatch = words.Length == 4;
 
-                if (panduan)
-                    moduleName = tokenArry[tokenArry.Length - 1];
+                if (isMatch)
+                    moduleName = words[words.Length - 1];
                 else
                     moduleName = string.Empty;
             }
@@ -374,7 +374,7 @@ namespace DotNetty.Main.CommandWorkers
                 moduleName = string.Empty;
             }
 
-            return panduan;
+            return isMatch;
         }
     }
 }

@@ -2,6 +2,7 @@ using DotNetty.Framework;
 using DotNetty.Main.CommandOfParameter;
 using Grain.Interfaces;
 using Grain.State.StateEntitys;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
@@ -15,45 +16,45 @@ namespace DotNetty.Main.CommandWorkers
         public async Task<DoWorkResponse> DoWorking<TMessage>(HandleDoWorkingContext<TMessage> context) where TMessage : AbstractMessage
         {
             object resultData = null;
-            if (GetClusterClientAsync(out var cluster))
+            if (GetClusterClient(out var cluster))
             {
-                IDatabaseConfiguration subscribeGrain = cluster.GetGrain<IDatabaseConfiguration>(0);
+                IDatabaseConfiguration configurationGrain = cluster.GetGrain<IDatabaseConfiguration>(0);
                 DatabaseConfigurationParameter parameter = context.Message.GetParameterModel<DatabaseConfigurationParameter>();
                 if (isReg(context.Message))
                 {
-                    await subscribeGrain.Register(parameter.Title, parameter.Connaction);
+                    await configurationGrain.Register(parameter.Title, parameter.Connaction);
                     resultData = "1";
                 }
                 else if (isModify(context.Message))
                 {
-                    await subscribeGrain.Modify(parameter.Title, parameter.Connaction);
+                    await configurationGrain.Modify(parameter.Title, parameter.Connaction);
                     resultData = "1";
                 }
                 else if (isRemove(context.Message))
                 {
-                    await subscribeGrain.Remove(parameter.Title);
+                    await configurationGrain.Remove(parameter.Title);
                     resultData = "1";
                 }
                 else if (isGet(context.Message))
                 {
-                    resultData = await subscribeGrain.GetConnactionByTitle(parameter.Title);
+                    resultData = await configurationGrain.GetConnactionByTitle(parameter.Title);
                 }
                 else if (isExcutedSql(context.Message))
                 {
-                    string connection = await subscribeGrain.GetConnactionByTitle(parameter.Title);
+                    string connection = await configurationGrain.GetConnactionByTitle(parameter.Title);
                     resultData = ExcutedBySql(connection, parameter.Sql);
                 }
                 else if (isGetList(context.Message))
                 {
 
-                    var arr = await subscribeGrain.GetConnactionList();
-                    var result = new System.Collections.Generic.List<object>();
-                    foreach (System.Collections.Generic.KeyValuePair<string, string> item in arr)
+                    var connactions = await configurationGrain.GetConnactionList();
+                    var result = new List<object>();
+                    foreach (KeyValuePair<string, string> item in connactions)
                     {
-                        DataTable tableSpo = GetTable(item.Value);
-                        System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<object>> columns
-                            = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<object>>();
-                        foreach (DataRow row in tableSpo.Rows)
+                        DataTable columnTable = GetTable(item.Value);
+                        Dictionary<string, List<object>> columns
+                            = new Dictionary<string, List<object>>();
+                        foreach (DataRow row in columnTable.Rows)
                         {
                             string tableName = string.Format("{0}", row["tableName"]);
                             string field = row["field"].ToString();
@@ -64,7 +65,7 @@ namespace DotNetty.Main.CommandWorkers
                             }
                             else
                             {
-                                columns.Add(tableName, new System.Collections.Generic.List<object>() {
+                                columns.Add(tableName, new List<object>() {
                                     new  { columnName = field, isKey = isKey }
                                 });
                             }
@@ -103,10 +104,10 @@ namespace DotNetty.Main.CommandWorkers
             conn.Open();
             try
             {
-                SqlDataAdapter sda = new SqlDataAdapter(sql, conn);
-                DataSet tmpds = new DataSet();
-                sda.Fill(tmpds);
-                return tmpds;
+                SqlDataAdapter adapter = new SqlDataAdapter(sql, conn);
+                DataSet dataSet = new DataSet();
+                adapter.Fill(dataSet);
+                return dataSet;
             }
             catch (System.Exception exp)
             {
@@ -141,11 +142,11 @@ namespace DotNetty.Main.CommandWorkers
 
                         where b.name is not null
                          order by a.id,a.colorder";
-                DataTable tableSpo = new DataTable();
+                DataTable columnTable = new DataTable();
                 SqlCommand command = new SqlCommand(tablesql, conn);
                 SqlDataReader dataReader = command.ExecuteReader();
-                tableSpo.Load(dataReader);
-                return tableSpo;
+                columnTable.Load(dataReader);
+                return columnTable;
             }
             catch
             {

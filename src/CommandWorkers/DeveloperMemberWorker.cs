@@ -22,7 +22,7 @@ namespace DotNetty.Main.CommandWorkers
         {
 
             object result = null;
-            if (GetClusterClientAsync(out var cluster))
+            if (GetClusterClient(out var cluster))
             {
                 IDeveloperMember memberGrain = cluster.GetGrain<IDeveloperMember>(0);
                 Developer user = context.Message.GetParameterModel<Developer>();
@@ -50,7 +50,7 @@ namespace DotNetty.Main.CommandWorkers
                 }
                 else if (Remove(context.Message))
                 {
-                    result = await memberGrain.Remove(user.User); ;
+                    result = await memberGrain.Remove(user.User);
                 }
             }
             else

@@ -1,5 +1,6 @@
 using DotNetty.Framework;
 using Grain.Interfaces;
+using System.Threading.Tasks;
 
 namespace DotNetty.Main.CommandWorkers
 {
@@ -9,10 +10,10 @@ namespace DotNetty.Main.CommandWorkers
     public class NotifyMessageWorker : BaseChannelWorker, IChannelWorker
     {
         public int SecondOfTimeOut { get; set; } = 10;
-        public async System.Threading.Tasks.Task<DoWorkResponse> DoWorking<TMessage>(HandleDoWorkingContext<TMessage> context) where TMessage : AbstractMessage
+        public async Task<DoWorkResponse> DoWorking<TMessage>(HandleDoWorkingContext<TMessage> context) where TMessage : AbstractMessage
         {
             object resultData = null;
-            if (GetClusterClientAsync(out var cluster))
+            if (GetClusterClient(out var cluster))
             {
                 string channel = ExtendClientInfo.GetChannel(context.ChannelHandlerContext);
                 IChannelService iChannelService = cluster.GetGrain<IChannelService>(channel);
@@ -24,27 +25,27 @@ namespace DotNetty.Main.CommandWorkers
                 else if (GetMessage(context.Message))
                 {
 
-                    NotifyMessageParameter message = context.Message.GetParameterModel<NotifyMessageParameter>();
-                    if (message.IsGroup)
+                    NotifyMessageParameter parameter = context.Message.GetParameterModel<NotifyMessageParameter>();
+                    if (parameter.IsGroup)
                     {
-                        if (message.MinHistoryDateTime != null)
+                        if (parameter.MinHistoryDateTime != null)
                         {
-                            resultData = await iChannelService.GetMessageOfGroup(message.Pagination, message.ReciveChannel, message.MinDateTime.Value, message.MinHistoryDateTime.Value);
+                            resultData = await iChannelService.GetMessageOfGroup(parameter.Pagination, parameter.ReciveChannel, parameter.MinDateTime.Value, parameter.MinHistoryDateTime.Value);
                         }
                         else
                         {
-                            resultData = await iChannelService.GetMessageOfGroup(message.Pagination, message.ReciveChannel, message.MinDateTime.Value);
+                            resultData = await iChannelService.GetMessageOfGroup(parameter.Pagination, parameter.ReciveChannel, parameter.MinDateTime.Value);
                         }
                     }
                     else
                     {
-                        if (message.MinHistoryDateTime != null)
+                        if (parameter.MinHistoryDateTime != null)
                         {
-                            resultData = await iChannelService.GetMessage(message.Pagination, message.ReciveChannel, message.MinDateTime.Value, message.MinHistoryDateTime.Value);
+                            resultData = await iChannelService.GetMessage(parameter.Pagination, parameter.ReciveChannel, parameter.MinDateTime.Value, parameter.MinHistoryDateTime.Value);
                         }
                         else
                         {
-                            resultData = await iChannelService.GetMessage(message.Pagination, message.ReciveChannel, message.MinDateTime.Value);
+                            resultData = await iChannelService.GetMessage(parameter.Pagination, parameter.ReciveChannel, parameter.MinDateTime.Value);
                         }
                     }
                 }

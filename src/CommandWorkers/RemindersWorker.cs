@@ -3,6 +3,7 @@ using DotNetty.Main.CommandOfParameter;
 using Grain.Interfaces;
 using Local.Interface;
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 
 namespace DotNetty.Main.CommandWorkers
@@ -22,26 +23,26 @@ namespace DotNetty.Main.CommandWorkers
         {
 
             object resultData = null;
-            if (GetClusterClientAsync(out var cluster))
+            if (GetClusterClient(out var cluster))
             {
                 IReminders iReminders = cluster.GetGrain<IReminders>(0);
                 if (isGet(context.Message))
                 {
                     var reminders = await iReminders.GetReminderList();
-                    var result = new System.Collections.Generic.List<object>();
+                    var result = new List<object>();
                     foreach (var item in reminders)
                     {
-                        string te = string.Empty;
+                        string tryDateTime = string.Empty;
                         if (item.Value.LastRunTime != null)
                         {
                             TimeSpan? span = DateTime.Now - item.Value.LastRunTime;
                             if (span?.TotalMinutes >= 1)
                             {
-                                te = ((int)span.Value.TotalMinutes).ToString() + " 分钟前";
+                                tryDateTime = ((int)span.Value.TotalMinutes).ToString() + " 分钟前";
                             }
                             else
                             {
-                                te = span?.Seconds.ToString() + " 秒钟前";
+                                tryDateTime = span?.Seconds.ToString() + " 秒钟前";
                             }
                         }
                         result.Add(new
@@ -49,7 +50,7 @@ namespace DotNetty.Main.CommandWorkers
                             name = item.Key,
                             createDateTiem = item.Value.RegTime,
                             period = string.Format("{0} 分钟", item.Value.PeriodOfMinutes),
-                            tryDateTime = te,
+                            tryDateTime = tryDateTime,
                             success = item.Value.IsRunSuccess,
                             errorInfo = item.Value.ErrorInfo,
                             script = item.Value.FunctionModuleName.Replace("./CloudFunctions/", "")

@@ -13,8 +13,8 @@ namespace DotNetty.Main.CommandWorkers
         public async Task<DoWorkResponse> DoWorking<TMessage>(HandleDoWorkingContext<TMessage> context) where TMessage : AbstractMessage
         {
             string topic = context.Message.Parameter;
-            string commondText = TrimAndToLower(context.Message.CommandText);
-            if (GetClusterClientAsync(out var cluster))
+            string commandText = TrimAndToLower(context.Message.CommandText);
+            if (GetClusterClient(out var cluster))
             {
                 var channel = ExtendClientInfo.GetChannel(context.ChannelHandlerContext);
                 if (string.IsNullOrWhiteSpace(channel))
@@ -22,7 +22,7 @@ namespace DotNetty.Main.CommandWorkers
                     return GetErrorResponseOfParameterValidationFailed(context, "channel is null");
                 }
                 var chanGrain = cluster.GetGrain<IChannelService>(channel);
-                if (commondText.StartsWith(TrimAndToLower("iTool Subscribe")))
+                if (commandText.StartsWith(TrimAndToLower("iTool Subscribe")))
                 {
                     await chanGrain.Subscribe(topic);
                     ExtendClientGroup.Subscribe(context.ChannelHandlerContext, topic, cluster);
@@ -36,16 +36,16 @@ namespace DotNetty.Main.CommandWorkers
             else
             {
                 context.Message.Token = topic;
-                return GetErrorResponseOfOrleansNotActive(context); ;
+                return GetErrorResponseOfOrleansNotActive(context);
             }
             return GetWorkResponse(context, topic);
 
         }
         public bool IsUseWorking<TMessage>(TMessage message) where TMessage : AbstractMessage
         {
-            var commondText = TrimAndToLower(message.CommandText);
-            return commondText.Equals(TrimAndToLower("iTool Subscribe Channel"))
-                || commondText.Equals(TrimAndToLower("iTool UnSubscribe Channel"));
+            var commandText = TrimAndToLower(message.CommandText);
+            return commandText.Equals(TrimAndToLower("iTool Subscribe Channel"))
+                || commandText.Equals(TrimAndToLower("iTool UnSubscribe Channel"));
         }
 
     }

@@ -58,7 +58,7 @@ namespace DotNetty.OrleansClient
 
         IClusterClient ClusterClientBuild()
         {
-           var clusterClientBuild  = new ClientBuilder()
+            var clientBuilder = new ClientBuilder()
                 .Configure<ClusterOptions>(options =>
                 {
                     options.ClusterId = AppSetting.GetValue("Orleans:ClusterId");
@@ -69,7 +69,7 @@ namespace DotNetty.OrleansClient
             // membership falls back to whatever the client builder uses by default.
             if (AppSetting.IsExist("ConnectionStrings:MSSQL"))
             {
-                clusterClientBuild
+                clientBuilder
                     .UseAdoNetClustering(option =>
                     {
                         option.Invariant = Invariant;
@@ -77,7 +77,7 @@ namespace DotNetty.OrleansClient
                     });
             }
 
-            clusterClientBuild
+            clientBuilder
                 .AddRabbitMqStream(name: AppSetting.GetValue("RabbitMQ:NameOfStream"),
                     configurator => configurator.ConfigureRabbitMq(ob => ob.Configure(options =>
                     {
@@ -97,7 +97,7 @@ namespace DotNetty.OrleansClient
                     logger.AddNLogging(LogLevel.Information);
                 });
 
-            return clusterClientBuild.Build();
+            return clientBuilder.Build();
         }
 
         /// <summary>
@@ -109,15 +109,15 @@ namespace DotNetty.OrleansClient
             cluster = iClusterClient;
             try
             {
-                var cmd = iClusterClient.GetGrain<IOrleansConnectionTest>(0).Ping();
+                var ping = iClusterClient.GetGrain<IOrleansConnectionTest>(0).Ping();
                 // Waits at most 2 seconds; a slow ping counts as inactive rather than blocking the
                 // caller, and a faulted ping still counts as completed here.
-                cmd.Wait(2000);
-                return cmd.IsCompleted;
+                ping.Wait(2000);
+                return ping.IsCompleted;
             }
             catch (Exception e)
             {
-                System.IO.File.AppendAllText("Error_OrleansClientHelper.txt",$"\n{DateTime.Now} " + JsonConvert.SerializeObject(e));
+                File.AppendAllText("Error_OrleansClientHelper.txt",$"\n{DateTime.Now} " + JsonConvert.SerializeObject(e));
             }
             return false;
         }
@@ -126,7 +126,7 @@ namespace DotNetty.OrleansClient
             iClusterClient = ClusterClientBuild();
 
             int attempt = 0;
-            int InitializeAttemptsBeforeFailing = 40;
+            const int InitializeAttemptsBeforeFailing = 40;
 
             // The retry filter returns true to try again and false to give up.
             await iClusterClient.Connect(async (exception) =>
