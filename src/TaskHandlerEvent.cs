@@ -29,7 +29,7 @@ namespace DotNetty.Main
         /// </summary>
         static TaskHandlerEvent()
         {
-            INIIChannelWorker();
+            InitChannelWorkers();
         }
         /// <summary>
         /// 主路由方法
@@ -48,8 +48,6 @@ namespace DotNetty.Main
                 return;
             }
             IChannelWorker channelWorker = channelWorks.First();
-            CancellationTokenSource tokenSource = new CancellationTokenSource();
-            CancellationToken token = tokenSource.Token;
             try
             {
                 var doWorkingContext = new HandleDoWorkingContext<TMessage>
@@ -62,7 +60,7 @@ namespace DotNetty.Main
                 {
                     doWorkingContext.Message.TaskStartDateTime = DateTime.Now;
 
-                    return channelWorker.DoWorking(doWorkingContext as HandleDoWorkingContext<TMessage>);
+                    return channelWorker.DoWorking(doWorkingContext);
                 });
 
                 try
@@ -122,7 +120,7 @@ namespace DotNetty.Main
         /// <summary>
         /// 初始化工作者
         /// </summary>
-        private static void INIIChannelWorker()
+        private static void InitChannelWorkers()
         {
             //获取所有实现IChannelWorker类的实例
             var workerTypes = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes().Where(t => t.IsClass && !t.IsAbstract && t.GetInterfaces().Contains(typeof(IChannelWorker)))).ToArray();

@@ -1,3 +1,4 @@
+using Core.Framework;
 using DotNetty.Framework;
 using DotNetty.Framework.BaseTriggers;
 using DotNetty.Transport.Channels;
@@ -50,7 +51,7 @@ namespace DotNetty.Main
                     await context.WriteAndFlushAsyncOfBinaryAsync(new DoWorkResponse
                     {
                         Token = message.Token,
-                        Code = Core.Framework.CodeResult.TaskErrorOfAwait,
+                        Code = CodeResult.TaskErrorOfAwait,
                         Command = message.CommandText,
                         Info = (ex.InnerException ?? ex).Message
                     }).ConfigureAwait(false);

@@ -34,16 +34,14 @@ namespace DotNetty.Main.Message
         }
         public virtual string GetNotifyMessageOfString<TMessage>(TMessage msg, string channel) where TMessage : AbstractMessage
         {
-            var t = msg as DotNetty.Main.ModelOfRequest.QueryMessageRequest;
+            var request = msg as DotNetty.Main.ModelOfRequest.QueryMessageRequest;
 
-            ReceiveChannel = t.ToChannel;
-            Token = t.Token;
-            Parameter = t.Parameter;
+            ReceiveChannel = request.ToChannel;
+            Token = request.Token;
+            Parameter = request.Parameter;
             SendChannel = channel;
             SendChannelParameter = string.Empty;
-            IsGroup = t.IsGroup;
-            msg = default(TMessage);
-            t = null;
+            IsGroup = request.IsGroup;
             IsoDateTimeConverter timeConverter = new IsoDateTimeConverter
             {
                 DateTimeFormat = "yyyy-MM-dd HH:mm:ss"
@@ -52,16 +50,12 @@ namespace DotNetty.Main.Message
             {
                 timeConverter
             };
-            JsonSerializerSettings settings1 = new JsonSerializerSettings
+            JsonSerializerSettings settings = new JsonSerializerSettings
             {
                 ContractResolver = new CamelCasePropertyNamesContractResolver(),
                 Converters = converters
             };
-            string json = JsonConvert.SerializeObject(this, settings1);
-            timeConverter = null;
-            converters = null;
-            settings1 = null;
-            return json;
+            return JsonConvert.SerializeObject(this, settings);
         }
     }
 }

@@ -38,11 +38,11 @@ namespace DotNetty.Main.ModelOfRequest
             {
                 try
                 {
-                    if (parameterString.StartsWith("{") & parameterString.EndsWith("}"))
+                    if (parameterString.StartsWith("{") && parameterString.EndsWith("}"))
                     {
                         return JsonConvert.DeserializeObject<T>(parameterString);
                     }
-                    return JsonConvert.DeserializeObject<T>(GetQueryString(GetParameterAsString()).TryToJson()); ;
+                    return JsonConvert.DeserializeObject<T>(GetQueryString(GetParameterAsString()).TryToJson());
                 }
                 catch
                 {
