@@ -107,8 +107,10 @@ namespace DotNetty.Main.Tests
             Assert.Equal("0", (string)(await client.Call("iTool Reminder Register", reminder))["Body"]);
             Assert.Equal("2", (string)(await client.Call("iTool Reminder Register", new { ReminderName = "every", ModuleName = "other", PeriodOfMinutes = 1 }))["Body"]);
 
-            await Task.Delay(3000);
-            var listed = Assert.Single((await client.Call("iTool Reminder Get"))["Body"], r => (string)r["name"] == "every");
+            // The first run is a period after the registration; it starts node, which may be slow.
+            JToken listed = null;
+            for (var until = DateTime.Now.AddSeconds(30); DateTime.Now < until && string.IsNullOrEmpty((string)listed?["tryDateTime"]); await Task.Delay(500))
+                listed = Assert.Single((await client.Call("iTool Reminder Get"))["Body"], r => (string)r["name"] == "every");
             Assert.Equal("tick", (string)listed["script"]);
             Assert.True((bool)listed["success"]);
             Assert.NotEqual("", (string)listed["tryDateTime"]);

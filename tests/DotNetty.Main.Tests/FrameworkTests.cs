@@ -79,9 +79,14 @@ namespace DotNetty.Main.Tests
             using var second = await Client.Open(gateway.Port, token);
             using var sender = await Client.Open(gateway.Port);
             await sender.Login("again-sender");
-            await Task.Delay(500);
-            await sender.Send(new { Token = "t", ToChannel = "again", Parameter = "back", Handel = 1 });
-            Assert.Equal("back", (string)(await second.Receive())["parameter"]);
+            // The token binds the socket after the handshake; until then a relay finds nobody.
+            JObject pushed = null;
+            for (var i = 0; i < 20 && pushed == null; i++)
+            {
+                await sender.Send(new { Token = "t", ToChannel = "again", Parameter = "back", Handel = 1 });
+                pushed = await second.Receive(1);
+            }
+            Assert.Equal("back", (string)pushed["parameter"]);
         }
 
         [Fact]
@@ -97,10 +102,9 @@ namespace DotNetty.Main.Tests
         public async Task WhileTheClusterIsDownWorkersAskForARetry()
         {
             var port = Gateway.FreePort();
-            var program = gateway.Start("src", "DotNetty.Main.dll", "Hello World", $"-netty:{port}@down", "-service:none@none");
+            var program = gateway.Start("src", "DotNetty.Main.dll", "DotNetty listening on port", $"-netty:{port}@down", "-service:none@none");
             try
             {
-                await Task.Delay(1000);
                 var invoke = JObject.Parse(await http.GetStringAsync($"http://localhost:{port}/x?ModuleName=m"));
                 Assert.Equal(409, (int)invoke["code"]);
 

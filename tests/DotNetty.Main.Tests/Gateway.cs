@@ -124,6 +124,8 @@ namespace DotNetty.Main.Tests
             var exited = Process.WaitForExit(30000);
             if (!exited)
                 Process.Kill(true);
+            // Only the wait without a time-out waits for the last printed lines as well.
+            Process.WaitForExit();
             return exited;
         }
     }
